@@ -163,9 +163,9 @@ namespace MIVELIA.ExcelTable {
             w.WriteAttributeString("ID", Ss, id);
 
             w.WriteStartElement("Alignment", Ss);
-            if (st.HAlign != CellHAlign.Default) w.WriteAttributeString("Horizontal", Ss, st.HAlign.ToString());
+            if (st.HAlign != CellHAlign.General) w.WriteAttributeString("Horizontal", Ss, st.HAlign.ToString());
             // The enum names are written as the attribute values. Vertical is always given;
-            // Horizontal only when it is not Default.
+            // Horizontal only when it is not General.
             w.WriteAttributeString("Vertical", Ss, st.VAlign.ToString());
             if (st.Wrap) w.WriteAttributeString("WrapText", Ss, "1");
             if (st.Rotate != 0) w.WriteAttributeString("Rotate", Ss, st.Rotate.ToString(CultureInfo.InvariantCulture));

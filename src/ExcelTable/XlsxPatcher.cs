@@ -21,7 +21,7 @@ namespace MIVELIA.ExcelTable
     /// </summary>
     public sealed class XlsxPatcher
     {
-        private static readonly XNamespace M =
+        internal static readonly XNamespace M =
             "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         private static readonly XNamespace R =
             "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
@@ -105,6 +105,12 @@ namespace MIVELIA.ExcelTable
         public bool HasSheet(string name)
         {
             return !string.IsNullOrEmpty(name) && _sheetPath.ContainsKey(name);
+        }
+
+        /// <summary>Phần XML của sheet (cho XlsxReader); không có sheet thì null.</summary>
+        internal XDocument SheetDoc(string name)
+        {
+            return HasSheet(name) ? Doc(_sheetPath[name]) : null;
         }
 
         public void SetNumber(string sheet, int row, int col, double value)
@@ -253,7 +259,7 @@ namespace MIVELIA.ExcelTable
             return true;
         }
 
-        private static bool Ref(string s, out int row, out int col)
+        internal static bool Ref(string s, out int row, out int col)
         {
             row = col = 0;
             s = s.Trim();
@@ -291,7 +297,7 @@ namespace MIVELIA.ExcelTable
 
         // ---------------- nội bộ ---------------------------------------------------
 
-        private XDocument Doc(string name)
+        internal XDocument Doc(string name)
         {
             XDocument d;
             if (_docs.TryGetValue(name, out d)) return d;

@@ -37,6 +37,7 @@ namespace MIVELIA.Road
     public static class Geo
     {
         public const double Eps = 1e-9;
+        public const double TwoPi = 2 * Math.PI;
 
         /// <summary>Chuan hoa goc ve khoang (-pi, pi]</summary>
         public static double NormPi(double a)

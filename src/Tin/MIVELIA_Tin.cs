@@ -21,6 +21,7 @@ namespace MIVELIA.Tin
     {
         public double X, Y, Z;
         public TPoint(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public TPoint(double x, double y) : this(x, y, 0) { }
         /// <summary>
         /// Plan distance only; Z is ignored.
         /// </summary>

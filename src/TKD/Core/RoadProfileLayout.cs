@@ -314,7 +314,7 @@ namespace MIVELIA.TKD.Core
                 string txt = null;
                 if (s.Kind == StakeKind.Km || s.Kind == StakeKind.H)
                     txt = s.Name;
-                else if (s.Kind == StakeKind.D || s.Kind == StakeKind.End)
+                else if (s.Kind == StakeKind.Start || s.Kind == StakeKind.End)
                     txt = DFormat.Km(s.Station);
                 else if (s.Aliases.Count > 0)
                     txt = s.Aliases.FirstOrDefault(n => n.StartsWith("Km", StringComparison.Ordinal)

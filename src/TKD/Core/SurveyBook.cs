@@ -259,11 +259,13 @@ namespace MIVELIA.TKD.Core
             foreach (var g in book ?? new GroundPoint[0])
             {
                 // A point already exists when a non-detail stake lies within 0.5 m and either the
-                // point has no name or its name matches the stake's name or an alias after Plain.
-                // A point "H1" at 120.3 therefore matches a stake "h1" at 120.0.
+                // point has no name or its name matches the stake's name, its full name (as the
+                // template writes it) or an alias after Plain. A point "H1" at 120.3 therefore
+                // matches a stake "h1" at 120.0.
                 bool exists = mainStakes != null && mainStakes.Any(m => m.Kind != StakeKind.Detail &&
                     Math.Abs(m.Station - g.S) <= 0.5 &&
                     (string.IsNullOrEmpty(g.Name) || string.Equals(Plain(m.Name), Plain(g.Name), StringComparison.Ordinal)
+                     || string.Equals(Plain(m.FullName), Plain(g.Name), StringComparison.Ordinal)
                      || m.Aliases.Any(a => string.Equals(Plain(a), Plain(g.Name), StringComparison.Ordinal))));
                 if (exists) continue;
                 // Origin "SODO" marks the stake as coming from the survey book.
