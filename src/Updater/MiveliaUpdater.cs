@@ -26,6 +26,7 @@ namespace MIVELIA.Updater
         public static string ManifestAddress => Environment.GetEnvironmentVariable(ManifestVariable) ?? ManifestUrl;
 
         static readonly object _sessionLock = new object();
+        static readonly object _checkLock = new object();
         static readonly List<string[]> _idleReports = new List<string[]>();
         /// <summary>Lần kiểm tra nền của Start gần nhất.</summary>
         internal static Task StartCheck;
@@ -128,6 +129,8 @@ namespace MIVELIA.Updater
             Func<string, string, string> t = (a, b) => vi ? a : b;
             int pid = Pid;
             var s = new UpdateCheckSummary();
+            // The start-up check and TKDUPDATE may overlap: one check at a time writes the queue.
+            lock (_checkLock)
             try
             {
                 var apps = UpdaterSession.Read(UpdaterSession.SessionPath(pid));

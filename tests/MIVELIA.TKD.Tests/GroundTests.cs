@@ -27,7 +27,7 @@ namespace MIVELIA.TKD.Tests
 
         static Database Db => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
         static RoadProject P => TkdService.Current(Db);
-        static string Run(string script) { string o = Host.Run(script); File.AppendAllText("/tmp/ground-run.txt", o + "\n=====\n"); return o; }
+        static string Run(string script) => Host.Run(script);
 
         static void NewRoad(string more = "")
         {
@@ -138,15 +138,21 @@ namespace MIVELIA.TKD.Tests
         }
 
         [Fact]
-        public void DuongDo_TypedPvisGiveVerticalDesign()
+        public void DuongDo_TypedFollowingGroundAndClearedPvis()
         {
-            NewRoad();
+            NewRoad(Tin + "TKDDIAHINH\nALL\n0.1\n");
             string o = Run(Pvis);
             RoadProject p = P;
             Assert.Equal(new[] { (0.0, 11.0, 0.0), (100, 14, 2000), (200, 11, 0) }, p.Pvis.Select(v => (v.S, v.Z, v.R)));
             Assert.Contains("Đường đỏ: 3 PVI, 1 cong đứng", o);
             Assert.Contains("lồi R = 2000 T = 60.00 P = 0.900", o);
             Assert.Contains("Vẽ trắc dọc: TKDTRACDOC.", o);
+
+            // Tudong: the ground's break points raised by 0.5 m, R 3000 inside.
+            Run("TKDDUONGDO\nTudong\n\n\n\n");
+            Assert.Equal(new[] { (0.0, 10.857, 0.0), (130, 15.5, 3000), (200, 11.125, 0) }, P.Pvis.Select(v => (Math.Round(v.S, 6), v.Z, v.R)));
+            Assert.Contains("Đường đỏ: chưa có", Run("TKDDUONGDO\nXoa\n"));
+            Assert.Empty(P.Pvis);
         }
 
         [Fact]
@@ -191,6 +197,7 @@ namespace MIVELIA.TKD.Tests
             RoadProject p = P;
             Assert.Equal(p.Ground.Select(g => (Math.Round(g.S, 3), Math.Round(g.Z, 3))), p.Pvis.Select(v => (v.S, v.Z)));
             Assert.Equal(500, p.Pvis[1].R);
+            Assert.Contains(Drawn("TRACDOC"), kv => kv.Key == RoadProfileLayout.LayerDesign);
         }
 
         [Fact]

@@ -30,8 +30,8 @@ namespace MIVELIA.TKD.Tests
             string log = Host.Run("TKDTIEUCHUAN\nTCVN4054\nV60\nCo\n");
             Assert.Contains("[TCVN4054/TCVN13592/Khong]", log);
             Assert.Contains("[V120/V100/V80/V60/V40/V30/V20]", log);
-            Assert.Contains("Vtk 60 km/h: Rmin giới hạn 125 m, thông thường 200 m, không siêu cao 1500 m (Bảng 11); bắt buộc đường cong chuyển tiếp", log);
-            Assert.Contains("Đặt R/Lct mặc định = 200/50 m", log);
+            Assert.Contains("Vtk 60 km/h: Rmin giới hạn 125 m, thông thường 250 m, không siêu cao 1500 m (Bảng 11); bắt buộc đường cong chuyển tiếp", log);
+            Assert.Contains("Đặt R/Lct mặc định = 250/50 m", log);
             Assert.DoesNotContain("lỗi", log);
 
             log = Host.Run("TKDDINH\n400,0\n100\n50\n50\n");

@@ -19,6 +19,8 @@ namespace MIVELIA.TKD.Tests
         readonly string dir = Path.Combine(Path.GetTempPath(), "upd-" + Guid.NewGuid().ToString("N"));
         readonly bool vie = UpdaterLang.Vie;
         readonly int pid = Process.GetCurrentProcess().Id;
+        static readonly string[] Variables = { "MIVELIA_UPDATES_ROOT", MiveliaUpdater.ManifestVariable, "XDG_DATA_HOME" };
+        readonly string[] saved = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
         static readonly string Installed = MiveliaUpdater.ReadInstalledVersion(typeof(TkdPlugin).Assembly, out _);
         static readonly string Newer = (new Version(Installed).Major + 1) + ".0.2";
 
@@ -38,9 +40,7 @@ namespace MIVELIA.TKD.Tests
         {
             MiveliaUpdater.StartCheck?.Wait(10000);
             UpdaterLang.Vie = vie;
-            Environment.SetEnvironmentVariable("MIVELIA_UPDATES_ROOT", null);
-            Environment.SetEnvironmentVariable(MiveliaUpdater.ManifestVariable, null);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            for (int i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], saved[i]);
             try { Directory.Delete(dir, true); } catch { }
         }
 
@@ -61,8 +61,8 @@ namespace MIVELIA.TKD.Tests
         [Fact]
         public void TkdUpdate_NewerVersion_IsReportedAndQueued()
         {
+            StartPlugin();                     // no manifest yet: the start-up check fails quietly
             WriteManifest(Newer);
-            StartPlugin();
             var output = Host.Run("TKDUPDATE");
             Assert.Contains("có bản cập nhật mới", output);
             Assert.Contains("TKD: " + Installed + " → " + Newer + " - Sửa lỗi", output);
@@ -88,14 +88,24 @@ namespace MIVELIA.TKD.Tests
             Assert.Equal(0, UpdateCheckSummary.Load(UpdaterSession.SummaryPath(pid)).UpdateCount);
         }
 
+        [Fact]
+        public void RunCheckCommand_SendsUpdateCommandToDrawing()
+        {
+            StartPlugin();
+            WriteManifest(Installed);
+            MiveliaUpdater.RunCheckCommand("tkd");              // the palette's button
+            var output = Host.Run("");
+            Assert.Contains("Command: _TKDUPDATE", output);
+            Assert.Contains("đang dùng bản mới nhất", output);
+        }
+
         [Theory]
         [InlineData(null)]                 // no manifest at the address
         [InlineData("{ \"apps\": [1, ")]   // a manifest that doesn't parse
         public void TkdUpdate_ManifestNotFetched_ReportsFailedCheck(string content)
         {
-            WriteManifest(Newer);
             StartPlugin();
-            if (content == null) File.Delete(ManifestFile); else File.WriteAllText(ManifestFile, content);
+            if (content != null) File.WriteAllText(ManifestFile, content);
             var output = Host.Run("TKDUPDATE");
             Assert.Contains("không kiểm tra được cập nhật", output);
             Assert.True(UpdateCheckSummary.Load(UpdaterSession.SummaryPath(pid)).Failed);
@@ -113,10 +123,10 @@ namespace MIVELIA.TKD.Tests
             var apps = UpdaterSession.Read(UpdaterSession.SessionPath(pid));
             Assert.Equal(new[] { "ABC 2026.1", "TKD " + Installed }, apps.Select(a => a.AppCode + " " + a.Version));
             Assert.False(File.Exists(UpdateResult.FilePath));
-            var first = Host.Run("LIST");
+            var first = Host.Run("");
             Assert.Contains("MIVELIA Plugin Updater: đã cập nhật\nĐã cập nhật: TKD " + Newer + ".", first);
             Assert.DoesNotContain("mới nhất", first);            // an up-to-date start-up check stays quiet
-            Assert.DoesNotContain("đã cập nhật", Host.Run("LIST"));
+            Assert.DoesNotContain("đã cập nhật", Host.Run(""));
         }
 
         [Theory]
@@ -126,7 +136,7 @@ namespace MIVELIA.TKD.Tests
         {
             if (reachable) WriteManifest(Newer);
             StartPlugin();
-            var output = Host.Run("LIST");
+            var output = Host.Run("");
             if (expected != null) Assert.Contains(expected, output);
             else Assert.DoesNotContain("MIVELIA Plugin Updater", output);
             Assert.Equal(reachable, PendingInstall.Load("TKD") != null);
@@ -140,9 +150,9 @@ namespace MIVELIA.TKD.Tests
             Assert.StartsWith(dir, PendingInstall.ToolPath);   // never the machine's real updater
             var tool = Path.Combine(dir, "MIVELIAUpdater.exe");
             File.WriteAllText(tool, "updater stand-in");
+            StartPlugin();
             var sha = shaMatches ? PendingInstall.Sha256Of(tool) : new string('0', 64);
             WriteManifest(Newer, "\"updater\": { \"version\": \"1.0\", \"url\": \"" + new Uri(tool).AbsoluteUri + "\", \"sha256\": \"" + sha + "\" }, ");
-            StartPlugin();
             var output = Host.Run("TKDUPDATE");
 
             Assert.Equal(shaMatches, File.Exists(PendingInstall.ToolPath));
