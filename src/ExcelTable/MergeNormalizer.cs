@@ -12,11 +12,13 @@ namespace MIVELIA.ExcelTable
         public static List<MergeRect> Normalize(IEnumerable<MergeRect> rects, int rows, int cols)
         {
             // Rects are clamped to the table. Those left empty or covering a single cell are
-            // dropped, since they merge nothing.
-            var work = rects.Select(m => new MergeRect(
+            // dropped, since they merge nothing. Emptiness is tested before the clamped rect is
+            // built, because MergeRect's constructor would swap reversed corners.
+            var work = rects.Where(m => Math.Max(0, m.R1) <= Math.Min(rows - 1, m.R2) && Math.Max(0, m.C1) <= Math.Min(cols - 1, m.C2))
+                .Select(m => new MergeRect(
                     Math.Max(0, m.R1), Math.Max(0, m.C1),
                     Math.Min(rows - 1, m.R2), Math.Min(cols - 1, m.C2)))
-                .Where(m => m.R1 <= m.R2 && m.C1 <= m.C2 && !m.IsSingle)
+                .Where(m => !m.IsSingle)
                 .ToList();
 
             bool merged = true;

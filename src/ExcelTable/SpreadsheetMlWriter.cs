@@ -63,8 +63,8 @@ namespace MIVELIA.ExcelTable {
                     if (!mergeAt.TryGetValue(TableModel.Key(r, c), out m)) m = new MergeRect(r, c, r, c);
                     var cell = model.GetCell(r, c);
                     // Borders come from the whole merged area; diagonals come from the anchor cell
-                    // only. Bits: 1 top, 2 bottom, 4 left, 8 right, 16 diagonal right, 32 diagonal
-                    // left.
+                    // only. Bits: 1 top, 2 bottom, 4 left, 8 right, 16 diagonal left (\), 32 diagonal
+                    // right (/).
                     cellStyleId[r, c] = styleId(cell?.Style, model.BorderMask(m) | model.DiagonalMask(r, c));
                 }
 
@@ -180,8 +180,8 @@ namespace MIVELIA.ExcelTable {
                     Tuple.Create("Left", 4),
                     Tuple.Create("Right", 8),
                     Tuple.Create("Top", 1),
-                    Tuple.Create("DiagonalRight", 16),
-                    Tuple.Create("DiagonalLeft", 32)
+                    Tuple.Create("DiagonalLeft", 16),
+                    Tuple.Create("DiagonalRight", 32)
                 };
                 foreach (var p in positions) {
                     if ((borderMask & p.Item2) == 0) continue;

@@ -304,6 +304,15 @@ namespace MIVELIA.TKD.Tests
         }
 
         [Theory]
+        [InlineData(0.5, "0°30'00.0\"")]
+        [InlineData(10 + 59.96 / 3600, "10°01'00.0\"")]
+        [InlineData(-(1 + 59.9999 / 60), "2°00'00.0\"")]
+        public void RoadReport_Deg_CarriesRoundedSecondsAndMinutes(double deg, string text)
+        {
+            Assert.Equal(text, RoadReport.Deg(deg * Math.PI / 180));
+        }
+
+        [Theory]
         [InlineData("full", "td-day-du", 11)]
         [InlineData("TN", "tn-mac-dinh", 4)]
         [InlineData(null, "td-mac-dinh", 8)]

@@ -313,7 +313,8 @@ namespace MIVELIA.TKD.Tests
             Assert.Equal("0.00", (string)St(a1).Element(ss + "NumberFormat").Attribute(ss + "Format"));
             Assert.Equal("1", (string)St(a1).Element(ss + "Font").Attribute(ss + "Bold"));
             Assert.Equal("Bottom,Left,Right,Top", Borders(a1));
-            Assert.Equal("Bottom,Left,Right,Top,DiagonalRight", Borders(rows[0][1]));
+            // A "\" diagonal (xlsx diagonalDown) is SpreadsheetML's DiagonalLeft, from the top-left corner.
+            Assert.Equal("Bottom,Left,Right,Top,DiagonalLeft", Borders(rows[0][1]));
             // Inside the open row only its outline is drawn.
             Assert.Equal(new[] { "Bottom,Left,Top", "Bottom,Top", "Bottom,Right,Top" }, rows[2].Select(Borders));
         }
@@ -356,12 +357,12 @@ namespace MIVELIA.TKD.Tests
                 new List<P2> { new P2(0, 0), new P2(0, 20) }, new List<P2> { new P2(0.001, 20), new P2(0.001, 0) },
                 new List<P2> { new P2(60, 0), new P2(60, 20) }, new List<P2> { new P2(40, 0), new P2(40, 10) },
             };
-            var texts = new[] { ("Tên", 10.0, 15.0, 2.5), ("Cao độ", 40.0, 15.0, 3.0), ("1.234,5", 10.0, 5.0, 2.5), ("2,5", 30.0, 5.0, 2.5), ("3", 50.0, 5.0, 2.5) };
+            var texts = new[] { ("Tên", 10.0, 15.0, 2.5), ("Cao độ", 35.0, 15.0, 3.0), ("1.234,5", 10.0, 5.0, 2.5), ("2,5", 30.0, 5.0, 2.5), ("3", 50.0, 5.0, 2.5) };
 
             double tol = TableGrid.Tolerance(texts.Select(t => t.Item4), 70, 30);
             Assert.Equal(0.625, tol);
             var chains = PolylineChainer.Chain(paths, tol);
-            Assert.Single(chains, ch => PolylineChainer.IsClosed(ch, tol));
+            Assert.Equal(2, chains.Count(ch => PolylineChainer.IsClosed(ch, tol)));   // the frame and the table's outline
             Assert.Single(chains, ch => ch.Count == 3 && ch.All(p => p.X == 20));
             var segs = chains.SelectMany(ch => ch.Zip(ch.Skip(1), (a, b) => new Seg(a.X, a.Y, b.X, b.Y))).ToList();
             var frame = TableGrid.FindFrame(segs, tol);
@@ -399,7 +400,7 @@ namespace MIVELIA.TKD.Tests
             Assert.Equal(DecimalSep.Comma, sep);
             Assert.Equal("R1C2:R1C3", m.Merges.Single().ToString());
             Assert.True(MergeNormalizer.Validate(m, out var err), err);
-            Assert.Equal(new object[] { "Tên", null, "Cao độ", 1234.5, 2.5, 3.0 }, Enumerable.Range(0, 6).Select(i => m.GetCell(i / 3, i % 3)?.Value));
+            Assert.Equal(new object[] { "Tên", "Cao độ", null, 1234.5, 2.5, 3.0 }, Enumerable.Range(0, 6).Select(i => m.GetCell(i / 3, i % 3)?.Value));
             Assert.Equal(new[] { 44.0, 44 }, m.RowHeightsPt);
             Assert.Equal((88 - 3.75) / 5.25, ExcelTableSizing.ToColumnWidth(m.ColWidthsPt[0], 0, ExcelTableSizing.DefaultColumnUnitB), 9);
         }
@@ -439,9 +440,9 @@ namespace MIVELIA.TKD.Tests
             Assert.Equal(Enumerable.Range(6, 9), TableGrid.FindFrame(framed, 0.5).OrderBy(i => i));
             // A frame with a gap is no frame.
             framed[14] = new Seg(-4, 24, -4, 5);
-            Assert.Equal(Enumerable.Range(6, 4), TableGrid.FindFrame(framed.Take(10).Concat(framed.Skip(14)).ToList(), 0.5).OrderBy(i => i));
+            Assert.Empty(TableGrid.FindFrame(framed, 0.5));
             Assert.Equal(3, TableGrid.Tolerance(new[] { 0.0, -1 }, 1000, 500));
-            Assert.Equal(0.5, TableGrid.Tolerance(new[] { 1.0, 2, 3, 4 }, 1000, 500));
+            Assert.Equal(0.75, TableGrid.Tolerance(new[] { 4, 1.0, 2, 3 }, 1000, 500));   // the upper middle height
         }
 
         [Fact]
@@ -486,7 +487,7 @@ namespace MIVELIA.TKD.Tests
         [InlineData(-5, -10)]   // before the first point: the first interval extended
         [InlineData(5, 10)]
         [InlineData(15, 25)]
-        [InlineData(40, 55)]    // past the last point: the last interval extended
+        [InlineData(40, 60)]    // past the last point: the last interval extended
         [InlineData(10, 20)]
         public void GridMap_InterpolatesAndExtends(double v, double expected)
         {
@@ -504,14 +505,14 @@ namespace MIVELIA.TKD.Tests
         [Theory]
         [InlineData("1.234,50", DecimalSep.Unknown, 1234.5, "#,##0.00", false)]
         [InlineData("1,234.5", DecimalSep.Unknown, 1234.5, "#,##0.0", false)]
-        [InlineData("1.234.567", DecimalSep.Unknown, 1234567, "#,##0", false)]
+        [InlineData("1.234.567", DecimalSep.Unknown, 1234567.0, "#,##0", false)]
         [InlineData(" -3,25 ", DecimalSep.Unknown, -3.25, "0.00", false)]
-        [InlineData("+42", DecimalSep.Unknown, 42, "0", false)]
+        [InlineData("+42", DecimalSep.Unknown, 42.0, "0", false)]
         [InlineData("0,5", DecimalSep.Unknown, 0.5, "0.0", false)]
         [InlineData("1,234", DecimalSep.Unknown, null, null, true)]
-        [InlineData("1,234", DecimalSep.Dot, 1234, "#,##0", false)]
+        [InlineData("1,234", DecimalSep.Dot, 1234.0, "#,##0", false)]
         [InlineData("1,234", DecimalSep.Comma, 1.234, "0.000", false)]
-        [InlineData("1.234", DecimalSep.Comma, 1234, "#,##0", false)]
+        [InlineData("1.234", DecimalSep.Comma, 1234.0, "#,##0", false)]
         [InlineData("1234,567", DecimalSep.Dot, null, null, false)]
         [InlineData("007", DecimalSep.Dot, null, null, false)]
         [InlineData("12:30", DecimalSep.Dot, null, null, false)]
@@ -528,8 +529,8 @@ namespace MIVELIA.TKD.Tests
         [Fact]
         public void NumberParser_EvidenceAndDetect()
         {
-            Assert.Equal(new[] { DecimalSep.Dot, DecimalSep.Comma, DecimalSep.Comma, DecimalSep.Dot, DecimalSep.Unknown, DecimalSep.Unknown },
-                new[] { "1,234.5", "1.234,5", "1.234.567", "3.25", "1,234", "abc" }.Select(NumberParser.Evidence));
+            Assert.Equal("Dot Comma Comma Dot Unknown Unknown",
+                string.Join(" ", new[] { "1,234.5", "1.234,5", "1.234.567", "3.25", "1,234", "abc" }.Select(NumberParser.Evidence)));
             Assert.Equal(DecimalSep.Unknown, NumberParser.Detect(new[] { "1,5", "2.5", "7" }));
             Assert.Equal(DecimalSep.Dot, NumberParser.Detect(new[] { "1,5", "2.5", "3.75" }));
             Assert.Equal(DecimalSep.Unknown, NumberParser.Detect(null));

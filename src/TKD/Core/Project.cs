@@ -377,7 +377,7 @@ namespace MIVELIA.TKD.Core
             int dd = (int)Math.Floor(d); double rf = (d - dd) * 60; int mm = (int)Math.Floor(rf); double ss = (rf - mm) * 60;
             // Carries a rounded minute up so the text never shows 60 minutes; 0.5° prints as
             // 0°30'00.0".
-            if (ss >= 59.995) { ss = 0; mm++; }
+            if (ss >= 59.95) { ss = 0; mm++; }
             if (mm >= 60) { mm = 0; dd++; }
             return string.Format(IC, "{0}°{1:00}'{2:00.0}\"", dd, mm, ss);
         }

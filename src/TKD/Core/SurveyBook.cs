@@ -265,7 +265,7 @@ namespace MIVELIA.TKD.Core
                 bool exists = mainStakes != null && mainStakes.Any(m => m.Kind != StakeKind.Detail &&
                     Math.Abs(m.Station - g.S) <= 0.5 &&
                     (string.IsNullOrEmpty(g.Name) || string.Equals(Plain(m.Name), Plain(g.Name), StringComparison.Ordinal)
-                     || false
+                     || string.Equals(Plain(m.FullName), Plain(g.Name), StringComparison.Ordinal)
                      || m.Aliases.Any(a => string.Equals(Plain(a), Plain(g.Name), StringComparison.Ordinal))));
                 if (exists) continue;
                 // Origin "SODO" marks the stake as coming from the survey book.
