@@ -140,6 +140,10 @@ namespace MIVELIA.TKD.Tests
             Assert.Equal(new[] { 570.0 }, Crossings.Find(path, 500, box));
             Assert.Equal(new[] { 560.0, 570 }, Crossings.Find(path, 500, box, true));
             Assert.Empty(Crossings.Find(path, 500, new[] { new V2(120, -5), new V2(120, 5) }));
+            // Across the transition spirals and the arc of a curved road.
+            var curved = HorizontalDesign.Build(new[] { new DesignPI(0, 0), new DesignPI(300, 0, 200, 50), new DesignPI(300, 300) }).Path;
+            foreach (double s in new[] { 90, 250, 420.0 })
+                Assert.Equal(1000 + s, Crossings.Find(curved, 1000, new[] { curved.PointAt(s, -5), curved.PointAt(s, 5) }).Single(), 6);
         }
 
         // ---------------------------------------------------------------- cross sections
@@ -312,6 +316,17 @@ namespace MIVELIA.TKD.Tests
             Assert.Equal(text, RoadReport.Deg(deg * Math.PI / 180));
         }
 
+        [Fact]
+        public void BandSets_FromJsonFillsMissingSizes_BrokenJsonFallsBackToTheNamedSet()
+        {
+            var s = RoadBandSet.FromJson("{\"id\":\"x\",\"bands\":[{\"id\":\"a\",\"kind\":\"node\",\"visible\":true}]}");
+            Assert.Equal(50, s.TitleWidthMm); Assert.Equal(2, s.TextMm);
+            Assert.Single(s.Validate());   // heightMm missing → 0
+            Assert.Equal("td-day-du", new ProfileSettings { BandSet = "full", BandSetJson = "{oops" }.Bands().Id);
+            Assert.Equal("x", new ProfileSettings { BandSet = "full", BandSetJson = s.ToJson() }.Bands().Id);
+            Assert.Equal("tn-mac-dinh", new CrossSettings { BandSetJson = "[" }.Bands().Id);
+        }
+
         [Theory]
         [InlineData("full", "td-day-du", 11)]
         [InlineData("TN", "tn-mac-dinh", 4)]
@@ -368,6 +383,21 @@ namespace MIVELIA.TKD.Tests
                 Assert.Equal(new[] { stakes[0].Name, "A", "A_2" }, cg.Select(e => (string)e.Attribute("name")));
                 var xyz = cg[0].Value.Split(' ').Select(t => double.Parse(t, System.Globalization.CultureInfo.InvariantCulture)).ToArray();   // northing easting z
                 Assert.Equal(new[] { stakes[0].Point.Y, stakes[0].Point.X, 10 }, xyz);
+            }
+            finally { File.Delete(f); }
+        }
+
+        [Fact]
+        public void LandXml_Read_WarnsWithoutAlignmentOrGeometry()
+        {
+            string f = Tmp(".xml");
+            try
+            {
+                LandXml.Write(new LandXmlRoad { Horizontal = HorizontalDesign.Build(new[] { new DesignPI(0, 0) }) }, f);
+                Assert.Equal("Không có Alignment trong tệp.", Assert.Single(LandXml.Read(f).Warnings));
+                File.WriteAllText(f, "<LandXML xmlns='" + LandXml.Ns + "'><Alignments><Alignment name='A'><CoordGeom><Foo/></CoordGeom></Alignment></Alignments></LandXML>");
+                Assert.Equal(new[] { "Bỏ phần tử CoordGeom lạ: Foo", "Alignment không có CoordGeom." }, LandXml.Read(f).Warnings);
+                Assert.Equal("Không có Alignment trong tệp.", Assert.Single(LandXml.Read(f, "B").Warnings));
             }
             finally { File.Delete(f); }
         }

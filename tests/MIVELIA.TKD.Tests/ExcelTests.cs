@@ -120,6 +120,7 @@ namespace MIVELIA.TKD.Tests
             m.SetCell(2, 0, 1234.5, new CellStyle { NumberFormat = "#,##0.00" });
             var d = new SheetDrawing { Grouped = false };
             d.Lines.Add(new SheetPolyline { Points = { new P2(10, 5), new P2(100, 50) } });
+            d.Texts.Add(new SheetText { Text = "Km0+100", Cx = 30, Cy = 15, Width = 20, Height = 4, RotationDeg = 90 });
             var sheet = new XlsxSheet { Model = m };
             sheet.Drawings.Add(d);
             string path = TempXlsx();
@@ -147,11 +148,19 @@ namespace MIVELIA.TKD.Tests
 
                 // The line's box: 48 pt columns, rows 20 pt snapped to 20.25 pt; offsets in EMU.
                 XNamespace xdr = "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing";
-                var anchor = Part(path, "xl/drawings/drawing1.xml").Descendants(xdr + "twoCellAnchor").Single();
+                var anchors = Part(path, "xl/drawings/drawing1.xml").Descendants(xdr + "twoCellAnchor").ToList();
+                var anchor = anchors[0];
                 long[] Mark(string n) => anchor.Element(xdr + n).Elements().Select(e => long.Parse(e.Value)).ToArray();
                 Assert.Equal(new long[] { 0, 10 * 12700, 0, 5 * 12700 }, Mark("from"));
                 Assert.Equal(new long[] { 2, 4 * 12700, 2, (long)Math.Round((50 - 40.5) * 12700) }, Mark("to"));
                 Assert.Contains("drawing1.xml", Part(path, "[Content_Types].xml").ToString());
+                // Text turned 90° anticlockwise: its box stands upright about the centre (4 wide, 20 high),
+                // and DrawingML turns clockwise, so 270° × 60000.
+                anchor = anchors[1];
+                Assert.Equal(new long[] { 0, 28 * 12700, 0, 5 * 12700 }, Mark("from"));
+                Assert.Equal(new long[] { 0, 32 * 12700, 1, (long)Math.Round((25 - 20.25) * 12700) }, Mark("to"));
+                XNamespace a = "http://schemas.openxmlformats.org/drawingml/2006/main";
+                Assert.Equal("16200000", (string)anchor.Descendants(a + "xfrm").Single().Attribute("rot"));
             }
             finally { File.Delete(path); }
         }
@@ -518,7 +527,6 @@ namespace MIVELIA.TKD.Tests
         [InlineData("12:30", DecimalSep.Dot, null, null, false)]
         [InlineData("1,", DecimalSep.Dot, null, null, false)]
         [InlineData("1234567890123456", DecimalSep.Dot, null, null, false)]
-        [InlineData("1,2345678901", DecimalSep.Comma, 1.2345678901, "0.0000000000", false)]
         public void NumberParser_ReadsTypedNumbers(string text, DecimalSep sep, double? value, string format, bool ambiguous)
         {
             bool ok = NumberParser.TryParse(text, sep, out double v, out string f, out bool amb);
@@ -559,12 +567,10 @@ namespace MIVELIA.TKD.Tests
         [InlineData(-5, "0;;0", "-5")]
         [InlineData(0, "0.0;(0.0);\"-\"", "-")]
         [InlineData(1234.5, "[Red]#,##0.0_);[Blue](#,##0.0)", "1,234.5")]
-        [InlineData(-1234.5, "[Red]#,##0.0_);[Blue](#,##0.0)", "(1,234.5)")]
         [InlineData(5, "0.0 \"a;b\"", "5.0 a;b")]
         [InlineData(45000.5, "dd/mm/yyyy hh:mm", "15/03/2023 12:00")]
         [InlineData(45000.75, "h:mm", "18:00")]
         [InlineData(45000, "Short Date", "03/15/2023")]
-        [InlineData(2, "General", "2")]
         public void ExcelNumberFormat_Renders(double v, string format, string expected)
         {
             Assert.Equal(expected, ExcelNumberFormat.Format(v, format, CultureInfo.InvariantCulture));

@@ -293,6 +293,28 @@ namespace MIVELIA.TKD.Tests
             Assert.Equal(3, h.Offset, 9);   // left of travel, toward the centre
         }
 
+        [Fact]
+        public void Path2_Project_FindsStationAndOffsetOnSpiralsAndThroughTheGrid()
+        {
+            var sp = Spiral90().Path;
+            foreach (double s in new[] { 80, 110, 250, 400, 430.0 })
+                foreach (double o in new[] { -3.0, 4 })
+                {
+                    var h = sp.Project(sp.PointAt(s, o));
+                    Assert.Equal(s, h.S, 6); Assert.Equal(o, h.Offset, 6);
+                }
+
+            // 40 segments: Project goes through the cell grid; the linear scan over all segments must agree.
+            var zig = Path2.FromVertices(Enumerable.Range(0, 41).Select(i => new V2(i * 10, i % 2 * 7)).ToList(),
+                                         Enumerable.Range(0, 41).Select(i => i % 3 == 0 ? 0.3 : 0).ToList());
+            var rnd = new Random(7);
+            for (int k = 0; k < 300; k++)
+            {
+                var q = new V2(rnd.NextDouble() * 500 - 50, rnd.NextDouble() * 200 - 100);
+                Assert.Equal(zig.ProjectNear(q, 0, zig.Length * 2, false).Dist, zig.Project(q, false).Dist, 9);
+            }
+        }
+
         [Theory]
         [InlineData(1, 18)]
         [InlineData(-1, 22)]

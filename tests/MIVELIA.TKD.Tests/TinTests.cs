@@ -86,6 +86,20 @@ namespace MIVELIA.TKD.Tests
         }
 
         [Fact]
+        public void Build_Collinear_NoTriangles_ZAlongEdgeChain()
+        {
+            var tin = TinSurface.Build(new[] { new TPoint(20, 0, 20), new TPoint(0, 0, 0), new TPoint(10, 0, 10) });
+            Assert.Equal(0, tin.TriangleCount);
+            Assert.Null(tin.GetZ(5, 0));
+            Assert.Equal(5, tin.GetZNearestEdge(5, 3, false).Value, 9);
+            Assert.Equal(20, tin.GetZNearestEdge(25, 0, false).Value, 9);   // clamped to the chain's end
+            Assert.Equal(25, tin.GetZNearestEdge(25, 0, true).Value, 9);    // extended
+            Assert.Equal(7, TinSurface.Build(new[] { new TPoint(1, 1, 7) }).GetZNearestEdge(50, 50, false));
+            Assert.True(double.IsNaN(Assert.Single(tin.SampleProfile(new[] { new TPoint(3, 3) })).Z));
+            Assert.Empty(tin.SampleProfile(new TPoint[0]));
+        }
+
+        [Fact]
         public void Levels_AndContours_OpenFromBoundary_ClosedInside()
         {
             // A pyramid with its top (z 20) at (10, 20): z = 20 - max(|x - 10|, |y - 20|).
