@@ -10,10 +10,6 @@ OUT="$ART/bin/MIVELIA.TKD.Tests/release"
 export MONO_IOMAP=all
 case "${1:-}" in
   test)
-    # The updater's start-up check runs whenever a test loads the plug-in: keep it on this
-    # machine (a manifest that isn't there fails quietly) and its files in artifacts/.
-    export MIVELIA_UPDATES_ROOT="${MIVELIA_UPDATES_ROOT:-$ART/updates}" XDG_DATA_HOME="${XDG_DATA_HOME:-$ART/data}"
-    export MIVELIA_UPDATES_MANIFEST="${MIVELIA_UPDATES_MANIFEST:-file://$ART/updates/none.json}"
     RUNNER=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
     mono "$RUNNER" "$OUT/MIVELIA.TKD.Tests.dll" -noshadow -parallel none -noappdomain ${XUNIT_ARGS:-} ;;
   run)

@@ -28,8 +28,6 @@ namespace MIVELIA.Updater
         static readonly object _sessionLock = new object();
         static readonly object _checkLock = new object();
         static readonly List<string[]> _idleReports = new List<string[]>();
-        /// <summary>Lần kiểm tra nền của Start gần nhất.</summary>
-        internal static Task StartCheck;
 
         static int Pid => Process.GetCurrentProcess().Id;
 
@@ -93,7 +91,7 @@ namespace MIVELIA.Updater
                 }
 
                 // The start-up check reports only found updates; up to date or failed stays quiet.
-                StartCheck = Task.Run(() =>
+                Task.Run(() =>
                 {
                     try
                     {

@@ -30,24 +30,18 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         /// <summary>No COM application object here: callers that reflect on it get null.</summary>
         public static object AcadApplication => null;
-        public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
     }
 
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
 
     public class SystemVariableChangedEventArgs : EventArgs
     {
-        public SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
     }
 
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
 
-    public class DocumentCollectionEventArgs : EventArgs
-    {
-        internal DocumentCollectionEventArgs(Document document) { Document = document; }
-        public Document Document { get; }
-    }
+    public class DocumentCollectionEventArgs : EventArgs { }
 
     public class DocumentCollection
     {
@@ -61,7 +55,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void Activate(Document document)
         {
             MdiActiveDocument = document;
-            DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(document));
+            DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs());
         }
     }
 

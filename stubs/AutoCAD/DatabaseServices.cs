@@ -28,10 +28,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle(long value) { this.value = value; }
         public long Value => value;
         public override string ToString() => value.ToString("X", CultureInfo.InvariantCulture);
-        public override bool Equals(object obj) => obj is Handle h && h.value == value;
-        public override int GetHashCode() => value.GetHashCode();
-        public static bool operator ==(Handle a, Handle b) => a.value == b.value;
-        public static bool operator !=(Handle a, Handle b) => a.value != b.value;
     }
 
     public struct ObjectId
@@ -41,13 +37,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static ObjectId Null => default(ObjectId);
         public bool IsNull => Obj == null;
         public bool IsErased => Obj != null && Obj.erased;
-        public Handle Handle => Obj == null ? new Handle(0) : Obj.Handle;
-        public Database Database => Obj?.db;
         public override bool Equals(object obj) => obj is ObjectId o && o.Obj == Obj;
         public override int GetHashCode() => Obj == null ? 0 : RuntimeHelpers.GetHashCode(Obj);
         public static bool operator ==(ObjectId a, ObjectId b) => a.Obj == b.Obj;
         public static bool operator !=(ObjectId a, ObjectId b) => a.Obj != b.Obj;
-        public override string ToString() => "(" + Handle + ")";
     }
 
     public struct TypedValue
@@ -57,18 +50,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TypedValue(int typeCode, object value) { this.typeCode = (short)typeCode; this.value = value; }
         public short TypeCode => typeCode;
         public object Value => value;
-        public override string ToString() => "(" + typeCode + "," + Convert.ToString(value, CultureInfo.InvariantCulture) + ")";
     }
 
-    public sealed class ResultBuffer : IEnumerable, IDisposable
+    public sealed class ResultBuffer : IEnumerable
     {
         readonly List<TypedValue> values = new List<TypedValue>();
-        public ResultBuffer() { }
         public ResultBuffer(params TypedValue[] values) { this.values.AddRange(values); }
-        public void Add(TypedValue value) { values.Add(value); }
         public TypedValue[] AsArray() => values.ToArray();
         public IEnumerator GetEnumerator() => values.GetEnumerator();
-        public void Dispose() { }
     }
 
     /// <summary>The database of one drawing. Every object added to it gets a unique handle.</summary>
@@ -76,21 +65,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly Dictionary<long, DBObject> byHandle = new Dictionary<long, DBObject>();
         long nextHandle = 1;
-        internal BlockTable Blocks;
-        internal LayerTable Layers;
-        internal TextStyleTable Styles;
-        internal RegAppTable RegApps;
-        internal DBDictionary NamedObjects;
-        internal BlockTableRecord ModelSpace;
-
-        public Database() : this(true, true) { }
+        internal readonly BlockTable Blocks;
+        internal readonly LayerTable Layers;
+        internal readonly TextStyleTable Styles;
+        internal readonly RegAppTable RegApps;
+        internal readonly DBDictionary NamedObjects;
+        internal readonly BlockTableRecord ModelSpace;
 
         /// <summary>A default drawing: model space, layer "0", text style "Standard", the registered
         /// application "ACAD" and an empty named-object dictionary.</summary>
-        public Database(bool buildDefaultDrawing, bool noDocument)
+        public Database()
         {
             TransactionManager = new TransactionManager(this);
-            if (!buildDefaultDrawing) return;
             Blocks = (BlockTable)AddObject(new BlockTable(), null);
             Layers = (LayerTable)AddObject(new LayerTable(), null);
             Styles = (TextStyleTable)AddObject(new TextStyleTable(), null);
@@ -109,17 +95,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public TransactionManager TransactionManager { get; }
-        public ObjectId BlockTableId => Id(Blocks);
-        public ObjectId LayerTableId => Id(Layers);
-        public ObjectId TextStyleTableId => Id(Styles);
-        public ObjectId RegAppTableId => Id(RegApps);
-        public ObjectId NamedObjectsDictionaryId => Id(NamedObjects);
+        public ObjectId BlockTableId => Blocks.ObjectId;
+        public ObjectId LayerTableId => Layers.ObjectId;
+        public ObjectId TextStyleTableId => Styles.ObjectId;
+        public ObjectId RegAppTableId => RegApps.ObjectId;
+        public ObjectId NamedObjectsDictionaryId => NamedObjects.ObjectId;
         /// <summary>The current layer (a LayerTableRecord).</summary>
         public ObjectId Clayer { get; set; }
         /// <summary>The current text style (a TextStyleTableRecord).</summary>
-        public ObjectId Textstyle { get; set; }
-
-        static ObjectId Id(DBObject o) => o == null ? ObjectId.Null : o.ObjectId;
+        public ObjectId Textstyle { get; }
 
         /// <summary>Finds an object by its handle; erased objects are found too.</summary>
         public bool TryGetObjectId(Handle objHandle, out ObjectId id)
@@ -135,7 +119,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (obj.db != null) throw Err.Status("eAlreadyInDb");
             obj.db = this;
             obj.handle = nextHandle++;
-            obj.owner = owner;
             byHandle.Add(obj.handle, obj);
             Transaction tr = owner?.openedBy;
             if (tr != null) tr.AddNew(obj);
@@ -150,8 +133,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.erased = true;
         }
 
-        internal bool HasLayer(string name) => Layers != null && Layers.Has(name);
-        internal bool HasRegApp(string name) => RegApps != null && RegApps.Has(name);
+        internal bool HasLayer(string name) => Layers.Has(name);
+        internal bool HasRegApp(string name) => RegApps.Has(name);
     }
 
     public sealed class TransactionManager
@@ -195,8 +178,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Commit() { End(true); }
 
-        public void Abort() { End(false); }
-
         public void Dispose() { End(false); }
 
         internal void AddNew(DBObject o)
@@ -236,11 +217,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal OpenCloseTransaction(Database db) : base(db) { }
     }
 
-    public abstract class DBObject : IDisposable
+    public abstract class DBObject
     {
         internal Database db;
         internal long handle;
-        internal DBObject owner;
         internal bool erased;
         internal bool writeEnabled = true;      // a new object is open for write until its transaction ends
         internal Transaction openedBy;
@@ -248,8 +228,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId ObjectId => db == null ? ObjectId.Null : new ObjectId(this);
         public Handle Handle => new Handle(handle);
-        public Database Database => db;
-        public bool IsErased => erased;
         public bool IsWriteEnabled => writeEnabled;
 
         public void UpgradeOpen()
@@ -295,8 +273,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TypedValue[] a = xdata.FirstOrDefault(x => AppOf(x).Equals(applicationName, StringComparison.OrdinalIgnoreCase));
             return a == null ? null : new ResultBuffer(a);
         }
-
-        public void Dispose() { }
 
         static string AppOf(TypedValue[] a) => Convert.ToString(a[0].Value, CultureInfo.InvariantCulture);
 
@@ -354,8 +330,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return value.ObjectId;
         }
 
-        public IEnumerator<ObjectId> GetEnumerator() => records.Where(r => !r.erased).Select(r => r.ObjectId).ToList().GetEnumerator();
-
         internal SymbolTableRecord Find(string key) =>
             records.FirstOrDefault(r => !r.erased && string.Equals(r.Name, key, StringComparison.OrdinalIgnoreCase));
 
@@ -379,7 +353,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class LayerTableRecord : SymbolTableRecord
     {
-        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
+        public Color Color { get; set; }
     }
 
     public sealed class TextStyleTableRecord : SymbolTableRecord
@@ -465,17 +439,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (newValue.db == null && db != null) db.AddObject(newValue, this);
             entries.Add(new KeyValuePair<string, DBObject>(searchKey, newValue));
             return newValue.ObjectId;
-        }
-
-        /// <summary>Takes the entry out of the dictionary; the object itself is not erased.</summary>
-        public ObjectId Remove(string key)
-        {
-            RequireWrite();
-            int i = IndexOf(key);
-            if (i < 0) throw Err.Status("eKeyNotFound");
-            DBObject o = entries[i].Value;
-            entries.RemoveAt(i);
-            return o.ObjectId;
         }
 
         public IEnumerator<DBDictionaryEntry> GetEnumerator() =>

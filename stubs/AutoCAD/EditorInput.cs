@@ -19,7 +19,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public abstract class PromptOptions
     {
         protected PromptOptions(string message) { Message = message; }
-        public string Message { get; set; }
+        public string Message { get; }
     }
 
     public class PromptDoubleOptions : PromptOptions
@@ -252,23 +252,11 @@ namespace Autodesk.AutoCAD.EditorInput
                     if (options.AllowNone) return new PromptPointResult(PromptStatus.None, new Point3d(0, 0, 0));
                     continue;
                 }
-                Point3d p;
-                if (TryParsePoint(s, out p)) return new PromptPointResult(PromptStatus.OK, p);
+                // x,y or x,y,z: the UCS is the world.
+                double[] v = Host.ParseNumbers(s);
+                if (v != null) return new PromptPointResult(PromptStatus.OK, new Point3d(v[0], v[1], v[2]));
                 Host.Write("\nInvalid point.");
             }
-        }
-
-        /// <summary>Reads "x,y" or "x,y,z" (invariant culture; the UCS is the world).</summary>
-        internal static bool TryParsePoint(string s, out Point3d p)
-        {
-            p = new Point3d(0, 0, 0);
-            string[] a = s.Split(',');
-            if (a.Length < 2 || a.Length > 3) return false;
-            double[] v = new double[3];
-            for (int i = 0; i < a.Length; i++)
-                if (!double.TryParse(a[i].Trim(), NumberStyles.Float, IC, out v[i])) return false;
-            p = new Point3d(v[0], v[1], v[2]);
-            return true;
         }
 
         public PromptSelectionResult GetSelection(PromptSelectionOptions options) { return GetSelection(options, null); }

@@ -129,10 +129,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Line : Curve
     {
-        public Line() { }
         public Line(Point3d pointer1, Point3d pointer2) { StartPoint = pointer1; EndPoint = pointer2; }
-        public Point3d StartPoint { get; set; }
-        public Point3d EndPoint { get; set; }
+        public Point3d StartPoint { get; }
+        public Point3d EndPoint { get; }
         internal override string DxfName => "LINE";
         internal override List<CurveSeg> Segments() => new List<CurveSeg> { new CurveSeg(StartPoint, EndPoint, 0) };
 
@@ -149,10 +148,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>The lightweight polyline (LWPOLYLINE): 2D vertices with bulges at one elevation.</summary>
     public sealed class Polyline : Curve
     {
-        struct Vertex { internal Point2d Pt; internal double Bulge, StartWidth, EndWidth; }
+        struct Vertex { internal Point2d Pt; internal double Bulge; }
         List<Vertex> vertices = new List<Vertex>();
 
-        public Polyline() { }
         public Polyline(int vertices) { }
 
         public new bool Closed { get => closed; set => closed = value; }
@@ -162,7 +160,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
             if (index < 0 || index > vertices.Count) throw Err.Status("eInvalidIndex");
-            vertices.Insert(index, new Vertex { Pt = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
+            vertices.Insert(index, new Vertex { Pt = pt, Bulge = bulge });
         }
 
         public Point2d GetPoint2dAt(int index) => At(index).Pt;
@@ -180,17 +178,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void CopyCollections() { base.CopyCollections(); vertices = new List<Vertex>(vertices); }
     }
 
-    /// <summary>The old 2D polyline (POLYLINE): vertex sub-objects at one elevation; enumerates their ids.</summary>
-    public sealed class Polyline2d : Curve, IEnumerable
+    /// <summary>A polyline (POLYLINE) whose vertices are sub-objects, the old 2D one or the 3D one;
+    /// enumerates the ids of its vertices.</summary>
+    public abstract class VertexPolyline<TVertex> : Curve, IEnumerable where TVertex : Entity
     {
-        List<Vertex2d> vertices = new List<Vertex2d>();
-
-        public Polyline2d() { }
+        List<TVertex> vertices = new List<TVertex>();
 
         public new bool Closed { get => closed; set => closed = value; }
-        public double Elevation { get; set; }
 
-        public ObjectId AppendVertex(Vertex2d vertexToAppend)
+        public ObjectId AppendVertex(TVertex vertexToAppend)
         {
             RequireWrite();
             if (db != null) db.AddObject(vertexToAppend, this);
@@ -198,85 +194,74 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return vertexToAppend.ObjectId;
         }
 
-        public IEnumerator GetEnumerator() => vertices.Where(v => !v.erased).Select(v => v.ObjectId).ToList().GetEnumerator();
+        public IEnumerator GetEnumerator() => Vertices().Select(v => v.ObjectId).ToList().GetEnumerator();
+
+        /// <summary>The vertices that are not erased.</summary>
+        internal List<TVertex> Vertices() => vertices.Where(v => !v.erased).ToList();
 
         internal override string DxfName => "POLYLINE";
-        internal override List<CurveSeg> Segments()
-        {
-            List<Vertex2d> vs = vertices.Where(v => !v.erased).ToList();
-            return Chain(vs.Select(v => new Point3d(v.Position.X, v.Position.Y, Elevation)).ToList(), vs.Select(v => v.Bulge).ToList(), closed);
-        }
         internal override void OnAddedToDatabase()
         {
-            foreach (Vertex2d v in vertices) if (v.db == null) db.AddObject(v, this);
+            foreach (TVertex v in vertices) if (v.db == null) db.AddObject(v, this);
         }
-        internal override void CopyCollections() { base.CopyCollections(); vertices = new List<Vertex2d>(vertices); }
+        internal override void CopyCollections() { base.CopyCollections(); vertices = new List<TVertex>(vertices); }
+    }
+
+    /// <summary>The old 2D polyline: vertices with bulges at one elevation.</summary>
+    public sealed class Polyline2d : VertexPolyline<Vertex2d>
+    {
+        public Polyline2d() { }
+
+        public double Elevation { get; set; }
+
+        internal override List<CurveSeg> Segments()
+        {
+            List<Vertex2d> vs = Vertices();
+            return Chain(vs.Select(v => new Point3d(v.Position.X, v.Position.Y, Elevation)).ToList(), vs.Select(v => v.Bulge).ToList(), closed);
+        }
     }
 
     public sealed class Vertex2d : Entity
     {
-        public Vertex2d() { }
         public Vertex2d(Point3d position, double bulge, double startWidth, double endWidth, double tangent)
         {
             Position = position; Bulge = bulge;
         }
-        public Point3d Position { get; set; }
-        public double Bulge { get; set; }
+        public Point3d Position { get; }
+        public double Bulge { get; }
         internal override string DxfName => "VERTEX";
     }
 
-    /// <summary>The 3D polyline (POLYLINE): straight segments through vertex sub-objects; enumerates their ids.</summary>
-    public sealed class Polyline3d : Curve, IEnumerable
+    /// <summary>The 3D polyline: straight segments through its vertices.</summary>
+    public sealed class Polyline3d : VertexPolyline<PolylineVertex3d>
     {
-        List<PolylineVertex3d> vertices = new List<PolylineVertex3d>();
-
         public Polyline3d() { }
 
-        public new bool Closed { get => closed; set => closed = value; }
-
-        public ObjectId AppendVertex(PolylineVertex3d vertexToAppend)
-        {
-            RequireWrite();
-            if (db != null) db.AddObject(vertexToAppend, this);
-            vertices.Add(vertexToAppend);
-            return vertexToAppend.ObjectId;
-        }
-
-        public IEnumerator GetEnumerator() => vertices.Where(v => !v.erased).Select(v => v.ObjectId).ToList().GetEnumerator();
-
-        internal override string DxfName => "POLYLINE";
         internal override List<CurveSeg> Segments()
         {
-            List<Point3d> pts = vertices.Where(v => !v.erased).Select(v => v.Position).ToList();
+            List<Point3d> pts = Vertices().Select(v => v.Position).ToList();
             return Chain(pts, pts.Select(p => 0.0).ToList(), closed);
         }
-        internal override void OnAddedToDatabase()
-        {
-            foreach (PolylineVertex3d v in vertices) if (v.db == null) db.AddObject(v, this);
-        }
-        internal override void CopyCollections() { base.CopyCollections(); vertices = new List<PolylineVertex3d>(vertices); }
     }
 
     public sealed class PolylineVertex3d : Entity
     {
-        public PolylineVertex3d() { }
         public PolylineVertex3d(Point3d point) { Position = point; }
-        public Point3d Position { get; set; }
+        public Point3d Position { get; }
         internal override string DxfName => "VERTEX";
     }
 
     public sealed class DBPoint : Entity
     {
-        public DBPoint() { }
         public DBPoint(Point3d position) { Position = position; }
-        public Point3d Position { get; set; }
+        public Point3d Position { get; }
         internal override string DxfName => "POINT";
     }
 
     public sealed class BlockReference : Entity
     {
         public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; BlockTableRecord = blockTableRecord; }
-        public Point3d Position { get; set; }
+        public Point3d Position { get; }
         public ObjectId BlockTableRecord { get; }
         internal override string DxfName => "INSERT";
     }
@@ -286,7 +271,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly Point3d[] corners = new Point3d[4];
 
-        public Face() { }
         public Face(Point3d pt0, Point3d pt1, Point3d pt2, Point3d pt3) { corners[0] = pt0; corners[1] = pt1; corners[2] = pt2; corners[3] = pt3; }
 
         public Point3d GetVertexAt(short index)

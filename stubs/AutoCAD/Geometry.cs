@@ -1,6 +1,5 @@
 // Stand-in for the AutoCAD API, part Autodesk.AutoCAD.Geometry: points and the matrix the plug-in uses.
 using System;
-using System.Globalization;
 
 namespace Autodesk.AutoCAD.Geometry
 {
@@ -10,7 +9,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { this.x = x; this.y = y; }
         public double X => x;
         public double Y => y;
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1})", x, y);
     }
 
     public struct Point3d
@@ -30,8 +28,6 @@ namespace Autodesk.AutoCAD.Geometry
                                (a[4] * x + a[5] * y + a[6] * z + a[7]) / w,
                                (a[8] * x + a[9] * y + a[10] * z + a[11]) / w);
         }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", x, y, z);
     }
 
     /// <summary>A 4×4 transform, row-major; the default value is the identity.</summary>

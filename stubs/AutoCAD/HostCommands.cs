@@ -55,18 +55,24 @@ namespace AcadHost
             string name = r.StringResult.Trim();
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-                if (!lt.Has(name))
-                {
-                    lt.UpgradeOpen();
-                    var ltr = new LayerTableRecord { Name = name };
-                    lt.Add(ltr);
-                    tr.AddNewlyCreatedDBObject(ltr, true);
-                    Write("\nLayer \"" + name + "\" created.");
-                }
-                db.Clayer = lt[name];
+                db.Clayer = Record(tr, db.LayerTableId, new LayerTableRecord { Name = name }, out bool added);
+                if (added) Write("\nLayer \"" + name + "\" created.");
                 tr.Commit();
             }
+        }
+
+        /// <summary>The id of the table's record named as rec; rec is added first when the table has none.</summary>
+        static ObjectId Record(Transaction tr, ObjectId tableId, SymbolTableRecord rec, out bool added)
+        {
+            var table = (SymbolTable)tr.GetObject(tableId, OpenMode.ForRead);
+            added = !table.Has(rec.Name);
+            if (added)
+            {
+                table.UpgradeOpen();
+                table.Add(rec);
+                tr.AddNewlyCreatedDBObject(rec, true);
+            }
+            return table[rec.Name];
         }
 
         static void LineCommand()
@@ -88,20 +94,26 @@ namespace AcadHost
         {
             while (true)
             {
-                Write(message);
-                string s = ReadInput();
-                if (s == null) { Write("*Cancel*"); return false; }
-                s = s.Trim();
-                if (s == "*Cancel*") return false;
+                PromptResult r = Ed.GetString(new PromptStringOptions(message) { AllowSpaces = true });
+                if (r.Status != PromptStatus.OK) return false;
+                string s = r.StringResult.Trim();
                 if (s.Length == 0) return true;
-                string[] a = s.Split(',');
-                double[] v = new double[3];
-                bool ok = a.Length == 2 || a.Length == 3;
-                for (int i = 0; ok && i < a.Length; i++)
-                    ok = double.TryParse(a[i].Trim(), NumberStyles.Float, IC, out v[i]);
-                if (ok) vertices.Add(v);
+                double[] v = ParseNumbers(s);
+                if (v != null) vertices.Add(v);
                 else Write("\nInvalid vertex.");
             }
+        }
+
+        /// <summary>"a,b" or "a,b,c" (decimal point) as three numbers, a missing third being 0; null for
+        /// anything else.</summary>
+        internal static double[] ParseNumbers(string s)
+        {
+            string[] a = s.Split(',');
+            if (a.Length < 2 || a.Length > 3) return null;
+            double[] v = new double[3];
+            for (int i = 0; i < a.Length; i++)
+                if (!double.TryParse(a[i].Trim(), NumberStyles.Float, IC, out v[i])) return null;
+            return v;
         }
 
         /// <summary>Close? [C/N] &lt;N&gt;: true/false, or null on Esc.</summary>
@@ -200,15 +212,7 @@ namespace AcadHost
             ObjectId block;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-                if (!bt.Has(name))
-                {
-                    bt.UpgradeOpen();
-                    var btr = new BlockTableRecord { Name = name };
-                    bt.Add(btr);
-                    tr.AddNewlyCreatedDBObject(btr, true);
-                }
-                block = bt[name];
+                block = Record(tr, db.BlockTableId, new BlockTableRecord { Name = name }, out _);
                 tr.Commit();
             }
             Append(new BlockReference(r.Value, block));

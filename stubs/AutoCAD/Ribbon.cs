@@ -1,6 +1,6 @@
 // Stand-in for the AutoCAD API, part Autodesk.Windows: the ribbon types the plug-in's ribbon panel builds.
 // Plain classes holding what is set; the console host shows no ribbon, so ComponentManager.Ribbon stays
-// null (and ItemInitialized is never raised) unless the host makes one.
+// null and ItemInitialized is never raised.
 using System;
 using System.Collections.ObjectModel;
 using System.Windows.Media;
@@ -9,8 +9,10 @@ namespace Autodesk.Windows
 {
     public static class ComponentManager
     {
+#pragma warning disable 67
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
-        public static RibbonControl Ribbon { get; internal set; }
+#pragma warning restore 67
+        public static RibbonControl Ribbon { get; }
     }
 
     public class RibbonItemEventArgs : EventArgs { }

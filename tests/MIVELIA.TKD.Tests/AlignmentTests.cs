@@ -159,7 +159,7 @@ namespace MIVELIA.TKD.Tests
         [InlineData("CSV", "a.csv", "a_SoCoc.csv", "Km0+100.00")]
         public void Xuat_WritesTheChosenFormat(string fmt, string answers, string written, string content)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "tkd-xuat-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(TestRun.Dir, "tkd-xuat-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string h = NewDrawing();
             Tuyen(h);
@@ -172,7 +172,7 @@ namespace MIVELIA.TKD.Tests
         [Fact]
         public void NhapXml_ImportsAnExportedAlignmentAsNewCurrentProject()
         {
-            string xml = Path.Combine(Path.GetTempPath(), "tkd-nhap-" + Guid.NewGuid().ToString("N") + ".xml");
+            string xml = Path.Combine(TestRun.Dir, "tkd-nhap-" + Guid.NewGuid().ToString("N") + ".xml");
             string h = NewDrawing();
             Tuyen(h);
             Host.Run("TKDXUAT\nLandXML\n" + xml + "\nKhong\n");

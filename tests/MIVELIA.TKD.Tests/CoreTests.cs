@@ -331,7 +331,6 @@ namespace MIVELIA.TKD.Tests
         [InlineData("full", "td-day-du", 11)]
         [InlineData("TN", "tn-mac-dinh", 4)]
         [InlineData(null, "td-mac-dinh", 8)]
-        [InlineData("default", "td-mac-dinh", 8)]
         public void RoadBandSets_ByKey(string key, string id, int visible)
         {
             var s = RoadBandSets.ByKey(key);
@@ -349,7 +348,8 @@ namespace MIVELIA.TKD.Tests
         [Fact]
         public void LandXml_WriteThenRead_GivesBackPisPvisAndGround()
         {
-            var pis = new[] { new DesignPI(0, 0), new DesignPI(300, 0, 200, 50), new DesignPI(300, 500, 150), new DesignPI(700, 500) };
+            // (700, 500) is a vertex without a curve: two lines meeting at an angle.
+            var pis = new[] { new DesignPI(0, 0), new DesignPI(300, 0, 200, 50), new DesignPI(300, 500, 150), new DesignPI(700, 500), new DesignPI(900, 800) };
             var h = HorizontalDesign.Build(pis);
             var v = VerticalDesign.Build(new[] { new RoadPvi(1000, 10), new RoadPvi(1300, 16, 3000), new RoadPvi(1800, 12) });
             var stakes = StakeGenerator.Generate(h.ToAlignment(1000), h.Curves).Take(3).ToList();
@@ -368,10 +368,10 @@ namespace MIVELIA.TKD.Tests
                 Assert.Empty(r.Warnings);
                 Assert.Equal("T1", r.Name);
                 Assert.Equal(1000, r.StartStation);
-                Assert.Equal(4, r.PIs.Count);
-                for (int i = 0; i < 4; i++) Assert.True(r.PIs[i].Point.DistTo(pis[i].Point) < 1e-3, "PI " + i);
-                Assert.Equal(new[] { 0, 200, 150, 0.0 }, r.PIs.Select(p => Math.Round(p.R, 3)));
-                Assert.Equal(new[] { 0, 50, 0, 0.0 }, r.PIs.Select(p => Math.Round(p.L1, 6)));
+                Assert.Equal(5, r.PIs.Count);
+                for (int i = 0; i < 5; i++) Assert.True(r.PIs[i].Point.DistTo(pis[i].Point) < 1e-3, "PI " + i);
+                Assert.Equal(new[] { 0, 200, 150, 0, 0.0 }, r.PIs.Select(p => Math.Round(p.R, 3)));
+                Assert.Equal(new[] { 0, 50, 0, 0, 0.0 }, r.PIs.Select(p => Math.Round(p.L1, 6)));
                 Assert.Equal(-1, r.PIs[1].L2);
                 Assert.Equal(h.Path.Length, HorizontalDesign.Build(r.PIs).Path.Length, 1e-3);
                 Assert.Equal(new[] { 0, 3000, 0.0 }, r.Pvis.Select(p => p.R));

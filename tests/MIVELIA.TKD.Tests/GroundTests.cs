@@ -17,7 +17,7 @@ namespace MIVELIA.TKD.Tests
     public class GroundTests
     {
         // A ridge across the road at x = 130 (z 15), falling to z 10 at x = -10 and x = 210, in strips 35 to
-        // 40 m wide: one 3DFACE and twelve points.
+        // 40 m wide: one 3DFACE and ten points.
         const string Tin = "3DFACE\n-10,-50,10\n-10,50,10\n25,50,11.25\n25,-50,11.25\n"
                          + "POINT\n60,-50,12.5\nPOINT\n60,50,12.5\nPOINT\n95,-50,13.75\nPOINT\n95,50,13.75\n"
                          + "POINT\n130,-50,15\nPOINT\n130,50,15\nPOINT\n170,-50,12.5\nPOINT\n170,50,12.5\n"
@@ -58,7 +58,7 @@ namespace MIVELIA.TKD.Tests
 
         static List<Stake> Stakes(RoadProject p) => p.GenerateStakes(p.Build());
 
-        static string TempXlsx() => Path.Combine(Path.GetTempPath(), "sodo-" + Guid.NewGuid().ToString("N") + ".xlsx");
+        static string TempXlsx() => Path.Combine(TestRun.Dir, "sodo-" + Guid.NewGuid().ToString("N") + ".xlsx");
 
         [Fact]
         public void DiaHinh_BuildsTinGroundAndTerrainStake()

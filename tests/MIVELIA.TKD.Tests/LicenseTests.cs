@@ -53,8 +53,9 @@ namespace MIVELIA.TKD.Tests
             {
                 Host.Quit();
                 Host.Load(typeof(TkdPlugin).Assembly);
-                Assert.True(MiveliaUpdater.StartCheck.Wait(10000));
-                var apps = UpdaterSession.Read(UpdaterSession.SessionPath(Process.GetCurrentProcess().Id));
+                int pid = Process.GetCurrentProcess().Id;
+                UpdaterTests.WaitForStartCheck(pid);
+                var apps = UpdaterSession.Read(UpdaterSession.SessionPath(pid));
                 Assert.Equal("TKD", apps.Single().AppCode);
                 Assert.Equal("TKD", ClientSession());   // the last step, after the ribbon step failed under Mono
 
@@ -65,8 +66,7 @@ namespace MIVELIA.TKD.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("MIVELIA_UPDATES_ROOT", null);
-                Environment.SetEnvironmentVariable(MiveliaUpdater.ManifestVariable, null);
+                TestRun.PointUpdaterHere();
                 try { Directory.Delete(dir, true); } catch { }
             }
         }

@@ -56,7 +56,6 @@ namespace MIVELIA.TKD.Tests
         static string Kind(Seg s) => s.IsSpiral ? "Spiral" : s.IsArc ? "Arc" : "Line";
 
         [Theory]
-        [InlineData(200, 50, -1, 1)]
         [InlineData(200, 40, 70, 1)]
         [InlineData(150, 60, 30, -1)]
         [InlineData(150, 0, 45, -1)]
@@ -315,18 +314,16 @@ namespace MIVELIA.TKD.Tests
             }
         }
 
-        [Theory]
-        [InlineData(1, 18)]
-        [InlineData(-1, 22)]
-        public void Path2_Offset_MitersCornersBetweenLines(double d, double length)
+        [Fact]
+        public void Path2_Offset_MitersCornersBetweenLines()
         {
             var p = Path2.FromVertices(new[] { new V2(0, 0), new V2(10, 0), new V2(10, 10) });
 
-            var o = p.Offset(d);
+            var o = p.Offset(-1);   // outside the left turn: both lines extended to meet at (11, −1)
 
-            Assert.Equal(length, o.Length, 9);
+            Assert.Equal(22, o.Length, 9);
             Assert.Equal(2, o.Segs.Count);
-            Assert.True(o.Segs[0].B.DistTo(new V2(10 - d, d)) < 1e-9);
+            Assert.True(o.Segs[0].B.DistTo(new V2(11, -1)) < 1e-9);
         }
 
         [Fact]

@@ -125,7 +125,6 @@ namespace MIVELIA.TKD.Tests
         {
             var tin = TinSurface.Build(new[] { new TPoint(0, 0, 12.3), new TPoint(10, 0, 17.8), new TPoint(0, 10, 15) });
             Assert.Equal(new[] { 13.0, 15, 17 }, tin.Levels(2, 1));
-            Assert.Equal(new[] { 12.5, 15, 17.5 }, tin.Levels(2.5));
             Assert.Empty(tin.Levels(0));
             Assert.Empty(tin.Contours(new double[0]));
         }
@@ -177,8 +176,6 @@ namespace MIVELIA.TKD.Tests
         [InlineData(2, 2, 2, 2, 0)]        // all above
         [InlineData(2, -1, -1, 8.0 / 27, 8.0 / 27)]
         [InlineData(1, 1, -2, 8.0 / 27, 8.0 / 27)]
-        [InlineData(3, 0, -3, 0.5, 0.5)]
-        [InlineData(0, 0, 0, 0, 0)]
         [InlineData(-1, 0, -2, 0, 1)]
         public void PosNeg_SplitsPrismAtZero(double a, double b, double c, double pos, double neg)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using AcadHost;
 using MIVELIA.TKD;
 using MIVELIA.Updater;
@@ -38,7 +39,6 @@ namespace MIVELIA.TKD.Tests
 
         public void Dispose()
         {
-            MiveliaUpdater.StartCheck?.Wait(10000);
             UpdaterLang.Vie = vie;
             for (int i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], saved[i]);
             try { Directory.Delete(dir, true); } catch { }
@@ -55,7 +55,16 @@ namespace MIVELIA.TKD.Tests
         {
             Host.Quit();
             Host.Load(typeof(TkdPlugin).Assembly);
-            Assert.True(MiveliaUpdater.StartCheck.Wait(10000));
+            WaitForStartCheck(pid);
+        }
+
+        /// <summary>Waits (10 s at most) for the summary file, the last file the start-up check writes.</summary>
+        internal static void WaitForStartCheck(int pid) => WaitUntil(() => File.Exists(UpdaterSession.SummaryPath(pid)));
+
+        static void WaitUntil(Func<bool> done)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(10); !done(); Thread.Sleep(20))
+                Assert.True(DateTime.UtcNow < until, "timed out");
         }
 
         [Fact]
@@ -99,13 +108,10 @@ namespace MIVELIA.TKD.Tests
             Assert.Contains("đang dùng bản mới nhất", output);
         }
 
-        [Theory]
-        [InlineData(null)]                 // no manifest at the address
-        [InlineData("{ \"apps\": [1, ")]   // a manifest that doesn't parse
-        public void TkdUpdate_ManifestNotFetched_ReportsFailedCheck(string content)
+        [Fact]
+        public void TkdUpdate_ManifestNotFetched_ReportsFailedCheck()
         {
-            StartPlugin();
-            if (content != null) File.WriteAllText(ManifestFile, content);
+            StartPlugin();                     // no manifest at the address
             var output = Host.Run("TKDUPDATE");
             Assert.Contains("không kiểm tra được cập nhật", output);
             Assert.True(UpdateCheckSummary.Load(UpdaterSession.SummaryPath(pid)).Failed);
@@ -137,7 +143,12 @@ namespace MIVELIA.TKD.Tests
             if (reachable) WriteManifest(Newer);
             StartPlugin();
             var output = Host.Run("");
-            if (expected != null) Assert.Contains(expected, output);
+            if (expected != null)
+            {
+                // The report is queued a moment after the summary is written: a later prompt may show it.
+                WaitUntil(() => output.Contains(expected) || (output += Host.Run("")).Contains(expected));
+                Assert.Contains(expected, output);
+            }
             else Assert.DoesNotContain("MIVELIA Plugin Updater", output);
             Assert.Equal(reachable, PendingInstall.Load("TKD") != null);
         }

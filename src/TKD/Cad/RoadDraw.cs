@@ -21,22 +21,18 @@ namespace MIVELIA.TKD.Cad
         // Đăng ký ứng dụng xdata và kiểu chữ Arial (hiện được tiếng Việt) nếu chưa có.
         public static void EnsureSymbols(Transaction tr, Database db)
         {
-            var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-            if (!rat.Has(App))
-            {
-                rat.UpgradeOpen();
-                var ra = new RegAppTableRecord { Name = App };
-                rat.Add(ra);
-                tr.AddNewlyCreatedDBObject(ra, true);
-            }
-            var st = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);
-            if (!st.Has("TKD_Arial"))
-            {
-                st.UpgradeOpen();
-                var ts = new TextStyleTableRecord { Name = "TKD_Arial", FileName = "arial.ttf" };
-                st.Add(ts);
-                tr.AddNewlyCreatedDBObject(ts, true);
-            }
+            AddIfMissing(tr, db.RegAppTableId, new RegAppTableRecord { Name = App });
+            AddIfMissing(tr, db.TextStyleTableId, new TextStyleTableRecord { Name = "TKD_Arial", FileName = "arial.ttf" });
+        }
+
+        // Thêm bản ghi vào bảng ký hiệu nếu bảng chưa có tên đó.
+        static void AddIfMissing(Transaction tr, ObjectId tableId, SymbolTableRecord rec)
+        {
+            var table = (SymbolTable)tr.GetObject(tableId, OpenMode.ForRead);
+            if (table.Has(rec.Name)) return;
+            table.UpgradeOpen();
+            table.Add(rec);
+            tr.AddNewlyCreatedDBObject(rec, true);
         }
 
         // Xoá các thực thể trong model space mang đúng Id tuyến và vai trò.

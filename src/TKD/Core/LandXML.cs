@@ -299,9 +299,16 @@ namespace MIVELIA.TKD.Core
             // Gom thành cụm cong-có-đường-cong → 1 DesignPI mỗi cụm.
             var groups = new List<List<Elem>>();
             List<Elem> cur = null;
+            Elem prev = null;
             foreach (var g in elems)
             {
-                if (g.Kind == "Line") { cur = null; continue; }
+                Elem before = prev; prev = g;
+                if (g.Kind == "Line")
+                {
+                    // Two lines meeting at an angle are a vertex without a curve: a PI with R = 0.
+                    if (before != null && before.Kind == "Line" && Math.Abs(before.TB.Cross(g.TA)) > 1e-9) groups.Add(new List<Elem> { before, g });
+                    cur = null; continue;
+                }
                 // A group ends at a line or at a spiral that ends straight. A new group starts on
                 // a clothoid leaving a straight or on a second arc. So spiral–arc–spiral makes one
                 // PI, and two arcs back to back make two PIs.
@@ -320,8 +327,9 @@ namespace MIVELIA.TKD.Core
                 var first = grp[0]; var last = grp[grp.Count - 1];
                 var pi = Intersect(first.A, first.TA, last.B, last.TB);
                 var curve = grp.FirstOrDefault(x => x.Kind == "Curve");
-                // Every group holds at least one arc or spiral. Without an arc, R is the smallest
-                // spiral radius, and an INF end yields the finite one.
+                // A group holds an arc or a spiral, or is two lines meeting at an angle (R = 0).
+                // Without an arc, R is the smallest spiral radius, and an INF end yields the
+                // finite one.
                 double R = curve != null ? curve.R : grp.Where(x => x.Kind == "Spiral").Select(x => Math.Min(x.R0, x.R1)).DefaultIfEmpty(0).Min();
                 // L1 and L2 count only for spirals that touch a straight.
                 double L1 = first.Kind == "Spiral" && double.IsInfinity(first.R0) ? first.Len : 0;
