@@ -61,7 +61,7 @@ namespace MIVELIA.ExcelTable
                     nc = Math.Max(nc, cell.Col + 1);
                 }
             }
-            var s = new XlSheet { Name = sheet, Rows = nr, Cols = nc, Cells = new XlCell[nr, nc], Owner = new XlCell[nr, nc] };
+            var s = new XlSheet { Name = sheet, Rows = nr, Cols = nc, Cells = new XlCell[nr, nc] };
             foreach (var cell in found) s.Cells[cell.Row, cell.Col] = cell;
             return s;
         }
