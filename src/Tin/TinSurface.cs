@@ -84,7 +84,8 @@ namespace MIVELIA.Tin
 
             var clean = new List<TPoint>(input.Count);
             InputToVertex = new int[input.Count];
-            if (input.Count > 0) { OX = input.Min(p => p.X); OY = input.Min(p => p.Y); }
+            var kept = input.Where(p => !double.IsNaN(p.X) && !double.IsNaN(p.Y) && !double.IsNaN(p.Z)).ToList();
+            if (kept.Count > 0) { OX = kept.Min(p => p.X); OY = kept.Min(p => p.Y); }
             // The same tolerance drives deduplication, breakline segment skipping and the midpoint
             // stop length.
             double tol = Math.Max(1e-9, opt.DedupTol);

@@ -68,6 +68,14 @@ namespace MIVELIA.TKD.Tests
             Assert.Equal((0, 4, 1.0, 1.5), (c.KeptIndex, c.DroppedIndex, c.Kept.Z, c.Dropped.Z));
             Assert.Equal(1, tin.MinZ);
             Assert.Equal(4, tin.MaxZ);
+            Assert.Equal(2, tin.TriangleCount);
+
+            // A point with NaN X is dropped without moving the origin: the grid keeps its triangles and heights.
+            var grid = Grid(10, 10, 5, (x, y) => x + 2 * y);
+            grid.Add(new TPoint(double.NaN, 5, 1));
+            var withNaN = TinSurface.Build(grid);
+            Assert.Equal(8, withNaN.TriangleCount);
+            Assert.Equal(17, withNaN.GetZ(3, 7).Value, 9);
         }
 
         [Fact]
