@@ -84,8 +84,6 @@ namespace MIVELIA.Tin
 
             var clean = new List<TPoint>(input.Count);
             InputToVertex = new int[input.Count];
-            var kept = input.Where(p => !double.IsNaN(p.X) && !double.IsNaN(p.Y) && !double.IsNaN(p.Z)).ToList();
-            if (kept.Count > 0) { OX = kept.Min(p => p.X); OY = kept.Min(p => p.Y); }
             // The same tolerance drives deduplication, breakline segment skipping and the midpoint
             // stop length.
             double tol = Math.Max(1e-9, opt.DedupTol);
@@ -113,6 +111,7 @@ namespace MIVELIA.Tin
                 hash.Add(p.X, p.Y, clean.Count);
                 clean.Add(p);
             }
+            if (clean.Count > 0) { OX = clean.Min(p => p.X); OY = clean.Min(p => p.Y); }
 
             // Breakline: điểm thiếu Z được nội suy từ mặt thô, các điểm được thêm vào tập đỉnh,
             // sau đó các đoạn breakline được ép thành cạnh bằng cách chèn trung điểm.
