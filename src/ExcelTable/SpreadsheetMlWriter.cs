@@ -251,8 +251,8 @@ namespace MIVELIA.ExcelTable {
             if (string.IsNullOrWhiteSpace(name)) name = "MIVELIA";
             // Forbidden characters become underscores.
             foreach (char c in "[]:*?/\\") name = name.Replace(c, '_');
-            // Quotes are trimmed before spaces, then the name is cut to 31 characters.
-            name = name.Trim('\'').Trim();
+            // Quotes and spaces are trimmed together, then the name is cut to 31 characters.
+            name = name.Trim('\'', ' ');
             if (name.Length > 31) name = name.Substring(0, 31);
             // A name of only quotes and spaces ends up empty and takes the default.
             return name.Length == 0 ? "MIVELIA" : name;

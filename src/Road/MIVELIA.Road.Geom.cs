@@ -307,9 +307,9 @@ namespace MIVELIA.Road
             V2 c = Center;
             foreach (var ts in Geo.LineCircle(p, u, c, Radius))
             {
-                // Circle hits outside the swept angle are dropped. The tolerance grows with
-                // radius.
-                double tp = ArcParamOf(p + u * ts, 1e-7 * Math.Max(1, Radius));
+                // Circle hits outside the swept angle are dropped. The tolerance is a length that
+                // grows with radius, turned into an angle.
+                double tp = ArcParamOf(p + u * ts, 1e-7 * Math.Max(1, Radius) / Radius);
                 if (double.IsNaN(tp)) continue;
                 yield return new KeyValuePair<double, double>(tp, ts);
             }

@@ -87,6 +87,7 @@ namespace MIVELIA.Road
 
         public PathHit Project(V2 p, bool extend = true)
         {
+            if (Segs.Count == 0) return default(PathHit);
             int bi;
             double bt, bestD;
             // The grid is built once and cached, so Segs must not change after the first Project

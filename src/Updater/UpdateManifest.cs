@@ -247,6 +247,7 @@ namespace MIVELIA.Updater
                     case 'b': sb.Append('\b'); break;
                     case 'f': sb.Append('\f'); break;
                     case 'u':
+                        if (i + 4 > s.Length) throw new FormatException("Chuỗi JSON chưa đóng");
                         sb.Append((char)int.Parse(s.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
                         i += 4;
                         break;

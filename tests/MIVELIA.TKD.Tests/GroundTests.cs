@@ -104,14 +104,17 @@ namespace MIVELIA.TKD.Tests
             int r = st.Count + 2;
             x.SetText(null, r, 1, "X1"); x.SetText(null, r, 3, "Km0+050.00"); x.SetNumber(null, r, 4, 20);
             x.SetText(null, r + 1, 1, "X2"); x.SetText(null, r + 1, 3, "Km0+070.00"); x.SetText(null, r + 1, 4, "abc");
+            // No station: 5 m on from X1, the stake before it.
+            x.SetText(null, r + 2, 1, "X3"); x.SetNumber(null, r + 2, 2, 5); x.SetNumber(null, r + 2, 4, 21);
             x.Save();
             string o = Run("TKDSODO\nNhap\n" + path + "\n");
 
             p = P;
             Assert.Contains("Hàng " + (r + 1) + ": không đọc được cao độ – bỏ", o);
             Assert.Equal("SODO", p.GroundSource);
-            Assert.Equal(st.Count + 1, p.Ground.Count);
+            Assert.Equal(st.Count + 2, p.Ground.Count);
             Assert.Equal(20, GroundProfile.ZAt(p.Ground, 50), 6);
+            Assert.Equal(21, GroundProfile.ZAt(p.Ground, 55), 6);
             Assert.All(p.Manual, m => Assert.Equal("SODO", m.Origin));
             Assert.Contains(p.Manual, m => m.Name == "X1" && m.Station == 50);
         }

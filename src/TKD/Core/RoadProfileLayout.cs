@@ -123,9 +123,9 @@ namespace MIVELIA.TKD.Core
             {
                 var dpts = vr.Sample(s0, s1, 2.0).Where(p => !double.IsNaN(p.Value)).Select(ToPoint).ToList();
                 if (dpts.Count >= 2) d.Poly(LayerDesign, dpts, "TD.DESIGN");
-                // Only PVIs strictly inside the sheet are labelled; one lying on a shared boundary
-                // stake is labelled on neither sheet.
-                foreach (RoadPvi p in vr.Pvis.Where(p => p.S > s0 + 1e-6 && p.S < s1 - 1e-6))
+                // PVIs strictly inside the sheet are labelled; one lying on a shared boundary stake
+                // is labelled on the sheet that it opens.
+                foreach (RoadPvi p in vr.Pvis.Where(p => (p.S > s0 + 1e-6 || i0 > 0 && p.S > s0 - 1e-6) && p.S < s1 - 1e-6))
                 {
                     V2 a = new V2(XAt(p.S), YAt(p.Z));
                     d.Line(LayerPvi, a, a + new V2(0, 6 * th), "TD.PVI");

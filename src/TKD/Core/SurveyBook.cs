@@ -127,9 +127,8 @@ namespace MIVELIA.TKD.Core
             Func<object[], int, object> cell = (row, k) =>
                 (k >= 0 && row != null && k < row.Length) ? row[k] : null;
 
-            // acc sums only the distances of rows without a station. A row with an explicit
-            // station does not move acc, so later accumulated rows continue from the previous
-            // accumulated value.
+            // acc is the station of the last kept row. A row without a station is placed at acc
+            // plus its distance, so it continues from the stake before it.
             double acc = startStation;
             // The first kept row may lack a distance and then sits at startStation. After that, a
             // row without a distance is dropped.
@@ -149,7 +148,7 @@ namespace MIVELIA.TKD.Core
                 double? station = null;
                 object hv = cell(row, cols.Station);
                 // An empty station cell falls back to accumulation instead of being rejected.
-                if (cols.Station >= 0 && hv != null)
+                if (cols.Station >= 0 && hv != null && !(hv is string && ((string)hv).Trim().Length == 0))
                 {
                     double h;
                     if (TryNum(hv, out h)) station = h;
@@ -172,6 +171,7 @@ namespace MIVELIA.TKD.Core
                     acc += d;
                     station = acc;
                 }
+                else acc = station.Value;
                 anchorPlaced = true;
 
                 // Out-of-order rows are only warned about and still kept; the sort below orders

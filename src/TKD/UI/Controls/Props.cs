@@ -5,8 +5,8 @@ namespace MIVELIA.TKD.UI.Controls
     public static class Props
     {
         /// <summary>
-        /// Holds the split grid of every row built here. Entries are never removed, and a drag in
-        /// any one of them resizes all.
+        /// Holds the split grid of every loaded row built here. A row leaves it when unloaded and
+        /// comes back with the current widths when loaded again; a drag in any one resizes all.
         /// </summary>
         private static readonly System.Collections.Generic.List<System.Windows.Controls.Grid> Splits =
             new System.Collections.Generic.List<System.Windows.Controls.Grid>();
@@ -33,6 +33,14 @@ namespace MIVELIA.TKD.UI.Controls
             sp.ColumnDefinitions[0].Width = col1;
             sp.ColumnDefinitions[2].Width = col2;
             Splits.Add(sp);
+            row.Unloaded += (s, e) => Splits.Remove(sp);
+            row.Loaded += (s, e) =>
+            {
+                if (Splits.Contains(sp)) return;
+                sp.ColumnDefinitions[0].Width = col1;
+                sp.ColumnDefinitions[2].Width = col2;
+                Splits.Add(sp);
+            };
             if (!string.IsNullOrEmpty(tip)) row.LbTitle.ToolTip = tip;
             // Kéo thanh chia ở BẤT KỲ dòng nào cũng chia ĐỦ CỘT CỦA TẤT CẢ
             // các dòng.
