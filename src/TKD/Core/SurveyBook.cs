@@ -126,6 +126,7 @@ namespace MIVELIA.TKD.Core
             var cols = DetectColumns(rows);
             Func<object[], int, object> cell = (row, k) =>
                 (k >= 0 && row != null && k < row.Length) ? row[k] : null;
+            Func<object, bool> blank = v => v == null || (v is string && ((string)v).Trim().Length == 0);
 
             // acc is the station of the last kept row. A row without a station is placed at acc
             // plus its distance, so it continues from the stake before it.
@@ -138,7 +139,7 @@ namespace MIVELIA.TKD.Core
                 var row = rows[r];
                 if (row == null) continue;
                 // Blank rows are skipped without a warning.
-                if (row.All(v => v == null || (v is string && ((string)v).Trim().Length == 0))) continue;
+                if (row.All(blank)) continue;
 
                 double z;
                 // r + 1 is the 1-based index in rows. ReadXlsx starts at sheet row 1, so it
@@ -148,7 +149,7 @@ namespace MIVELIA.TKD.Core
                 double? station = null;
                 object hv = cell(row, cols.Station);
                 // An empty station cell falls back to accumulation instead of being rejected.
-                if (cols.Station >= 0 && hv != null && !(hv is string && ((string)hv).Trim().Length == 0))
+                if (cols.Station >= 0 && !blank(hv))
                 {
                     double h;
                     if (TryNum(hv, out h)) station = h;
