@@ -8,7 +8,7 @@ namespace MIVELIA.TKD.Core
     using MIVELIA.Tin;
 
     // ===========================================================================
-    //  Mặt cắt 2D – bước 1 (sinh ra mặt cắt) + bước 2 (thiết kế + khối lượng)
+    //  Mặt cắt 2D – sinh ra mặt cắt + thiết kế + khối lượng
     // ===========================================================================
     public static class CrossSections
     {
@@ -47,7 +47,7 @@ namespace MIVELIA.TKD.Core
             return g[g.Count-1].Y;
         }
 
-        // --- BƯỚC 2: mặt cắt thiết kế từ khuôn mẫu ------------------------------
+        // --- Mặt cắt thiết kế từ khuôn mẫu -------------------------------------
         public static CrossSectionResult Design(CrossTemplate t, double zc,
             IList<V2> ground, string name = null, double station = 0)
         {
