@@ -85,7 +85,7 @@ namespace MIVELIA.TKD.Core
                 foreach (var kv in vr.Sample(s0, s1, 2.0))
                     if (!double.IsNaN(kv.Value)) zs.Add(kv.Value);
             foreach (Stake s in grp)
-            { double z = AddZAt(s.Station); if (!double.IsNaN(z)) zs.Add(z); }
+            { double z = GroundZAt(s.Station); if (!double.IsNaN(z)) zs.Add(z); }
             // With no elevations the range defaults to 0..1, so mss becomes -1 and the bands are
             // still laid out.
             double zMin = zs.Count > 0 ? zs.Min() : 0, zMax = zs.Count > 0 ? zs.Max() : 1;
@@ -110,7 +110,7 @@ namespace MIVELIA.TKD.Core
                 if (g.S >= s0 - 1e-6 && g.S <= s1 + 1e-6) gpts.Add(new V2(XAt(g.S), YAt(g.Z)));
             foreach (double se in new[] { s0, s1 })
             {
-                double z = AddZAt(se);
+                double z = GroundZAt(se);
                 // Interpolated ground at both sheet ends is added only where no surveyed point
                 // already has that X, so the line spans the full sheet without duplicate vertices.
                 if (!double.IsNaN(z) && !gpts.Any(p => Math.Abs(p.X - XAt(se)) < 1e-6)) gpts.Add(new V2(XAt(se), YAt(z)));
@@ -137,7 +137,7 @@ namespace MIVELIA.TKD.Core
             // ===== 2) LƯỚI ĐỨNG của cọc + nhãn chênh cao đào/đắp
             foreach (Stake s in grp)
             {
-                double zg = AddZAt(s.Station), zd = DesignZAt(s.Station);
+                double zg = GroundZAt(s.Station), zd = DesignZAt(s.Station);
                 // MinValue marks a missing elevation. The grid line runs from MSS (y = 0) up to
                 // the higher of the ground and design points.
                 double ref0 = Math.Max(double.IsNaN(zg) ? double.MinValue : YAt(zg),
@@ -178,7 +178,7 @@ namespace MIVELIA.TKD.Core
                                       X = X, S0 = s0, S1 = s1, SFirst = sFirst };
                 switch (b.Kind)
                 {
-                    case "node":         NodeBand(c, grp, AddZAt, DesignZAt); break;
+                    case "node":         NodeBand(c, grp, GroundZAt, DesignZAt); break;
                     case "segment":      SegmentBand(c, grp); break;
                     case "name":         NameBand(c, grp); break;
                     case "chainage":     ChainageBand(c, grp); break;
@@ -199,7 +199,7 @@ namespace MIVELIA.TKD.Core
             // These local functions capture gap, mss, k and s0. The compiler allows a call only
             // once the captured variables are assigned, so XAt and YAt can only run after mss and
             // gap are set.
-            double AddZAt(double s) => GroundProfile.ZAt(inp.Ground, s);
+            double GroundZAt(double s) => GroundProfile.ZAt(inp.Ground, s);
             double DesignZAt(double s) => vr != null ? vr.ZAt(s) : double.NaN;
             // Horizontal scale is one drawing unit per metre, with neither Unit nor Exaggeration
             // applied.
