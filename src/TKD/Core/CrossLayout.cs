@@ -225,21 +225,21 @@ namespace MIVELIA.TKD.Core
                 h = Math.Max(h, b - t);
             }
             double gap = st.GapMm * st.Unit;
-            // Rows and columns are clamped to at least 1, so perTol is never zero.
+            // Rows and columns are clamped to at least 1, so perSheet is never zero.
             int rows = Math.Max(1, st.Rows), columns = Math.Max(1, st.Columns);
             double blank = 4 * gap; // khoảng cách giữa các tờ
             for (int i = 0; i < drawings.Count; i++)
             {
-                int tolUser, rowInTol, cot;
-                int perTol = rows * columns;
-                tolUser = i / perTol; int inTol = i % perTol;
+                int sheet, column, row;
+                int perSheet = rows * columns;
+                sheet = i / perSheet; int inSheet = i % perSheet;
                 // Sections fill down a column before moving right. Example: 3 rows, 2 columns, i =
                 // 4 gives sheet 0, column 1, row 1.
-                rowInTol = inTol / rows;                               // cọc trở đi ngang
-                cot = inTol % rows;                                    // cọc trở đi dọc
+                column = inSheet / rows;                               // cọc trở đi ngang
+                row = inSheet % rows;                                  // cọc trở đi dọc
                 // Each sheet is separated by an extra four gaps.
-                double dx0 = tolUser * (columns * (w + gap) + blank) + rowInTol * (w + gap);
-                double dy0 = -cot * (h + gap);
+                double dx0 = sheet * (columns * (w + gap) + blank) + column * (w + gap);
+                double dy0 = -row * (h + gap);
                 var bb = bounds[i];
                 // Centres the section horizontally in its cell and moves its bounds' fourth value
                 // onto the row's y.
