@@ -32,12 +32,12 @@ namespace MIVELIA.TKD.Core
         {
             // Kinds "TALUY" and "RANH" share the slope layer. Any other kind, including null,
             // falls through to the pavement layer.
-            string girv = left ? " trai" : " phai";
+            string side = left ? " trai" : " phai";
             switch (kind)
             {
-                case "LE": return "Le" + girv;
-                case "TALUY": case "RANH": return "Taluy" + girv;
-                default: return "Mat duong" + girv;
+                case "LE": return "Le" + side;
+                case "TALUY": case "RANH": return "Taluy" + side;
+                default: return "Mat duong" + side;
             }
         }
 
