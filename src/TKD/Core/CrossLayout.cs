@@ -65,15 +65,15 @@ namespace MIVELIA.TKD.Core
             // The local function reads mss each time it is called, so every call after the datum
             // is computed shifts levels so that drawing y = 0 is the datum.
             V2 aln(V2 q) => new V2(q.X, q.Y - mss);
-            var ztp = r.Ground.Select(p => p.Y)
+            var zs = r.Ground.Select(p => p.Y)
                 .Concat(r.Design.Select(p => p.Y))
                 .Concat(r.Box.Select(p => p.Y))
                 .Where(z => !double.IsNaN(z)).ToList();
             // NaN levels are ignored. For example, a lowest level of 12.35 gives mss =
             // floor(11.35) = 11. With no levels, mss stays 0 and lift becomes 1, so the axis still
             // has height.
-            if (ztp.Count > 0) mss = Math.Floor(ztp.Min() - 1);
-            double lift = ztp.Count > 0 ? ztp.Max() : mss + 1;
+            if (zs.Count > 0) mss = Math.Floor(zs.Min() - 1);
+            double lift = zs.Count > 0 ? zs.Max() : mss + 1;
 
             // Khung dải thông số đặt bên trái phần vẽ.
             var xs = r.Ground.Select(p => p.X)
@@ -147,12 +147,12 @@ namespace MIVELIA.TKD.Core
                     d.Line(LayerGrid, new V2(dz.X, 0), aln(dz), "TN.GRID", 0x100);
 
             // Khung dải thông số: đường trên cùng và các cạnh đứng.
-            double thao = set.TotalHeightMm * u;
+            double total = set.TotalHeightMm * u;
             // The top frame line lies on the datum, and bands stack downward from it.
             d.Line(LayerFrame, new V2(xL, 0), new V2(xR, 0), "HEADER", 0x100);
-            d.Line(LayerFrame, new V2(xL, 0), new V2(xL, -thao), "HEADER", 0x100);
-            d.Line(LayerFrame, new V2(frameR, 0), new V2(frameR, -thao), "HEADER", 0x100);
-            d.Line(LayerFrame, new V2(xR, 0), new V2(xR, -thao), "HEADER", 0x100);
+            d.Line(LayerFrame, new V2(xL, 0), new V2(xL, -total), "HEADER", 0x100);
+            d.Line(LayerFrame, new V2(frameR, 0), new V2(frameR, -total), "HEADER", 0x100);
+            d.Line(LayerFrame, new V2(xR, 0), new V2(xR, -total), "HEADER", 0x100);
 
             double yTop = 0;
             // yTop steps down by each band height, so bands appear in VisibleBands order.
