@@ -25,8 +25,8 @@ namespace MIVELIA.TKD.Core
             V2 c = path.PointAt(s), n = path.NormalAt(s);
             V2 pL = c + n * left, pR = c - n * right;
             // Offsets with no surface height, or a NaN height, are left out.
-            void mi(double off, double? z) { if (z.HasValue && !double.IsNaN(z.Value)) res.Add(new V2(off,z.Value)); }
-            mi(-left, tin.GetZ(pL.X, pL.Y)); mi(0, tin.GetZ(c.X, c.Y)); mi(right, tin.GetZ(pR.X, pR.Y));
+            void Add(double off, double? z) { if (z.HasValue && !double.IsNaN(z.Value)) res.Add(new V2(off,z.Value)); }
+            Add(-left, tin.GetZ(pL.X, pL.Y)); Add(0, tin.GetZ(c.X, c.Y)); Add(right, tin.GetZ(pR.X, pR.Y));
             foreach (var cr in tin.SegmentCrossings(new TPoint(pL.X,pL.Y,0), new TPoint(pR.X,pR.Y,0)))
                 res.Add(new V2(-left + cr.Item1 * (left + right), cr.Item2.Z));
             res.Sort((a,b) => a.X.CompareTo(b.X));
