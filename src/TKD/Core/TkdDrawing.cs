@@ -55,12 +55,12 @@ namespace MIVELIA.TKD.Core
         {
             // A text adds only its insertion point, not its extent, to the bounds.
             double a0 = double.MaxValue, b0 = double.MaxValue, a1 = double.MinValue, b1 = double.MinValue;
-            void ml(V2 p) { a0 = Math.Min(a0, p.X); b0 = Math.Min(b0, p.Y); a1 = Math.Max(a1, p.X); b1 = Math.Max(b1, p.Y); }
+            void Grow(V2 p) { a0 = Math.Min(a0, p.X); b0 = Math.Min(b0, p.Y); a1 = Math.Max(a1, p.X); b1 = Math.Max(b1, p.Y); }
             foreach (var it in Items)
             {
-                if (it is DLine l) { ml(l.A); ml(l.B); }
-                else if (it is DPoly p) foreach (var q in p.Points) ml(q);
-                else if (it is DText t) ml(t.At);
+                if (it is DLine l) { Grow(l.A); Grow(l.B); }
+                else if (it is DPoly p) foreach (var q in p.Points) Grow(q);
+                else if (it is DText t) Grow(t.At);
             }
             // With no items, the bounds collapse to zero instead of MaxValue/MinValue.
             if (a0 > a1) a0 = b0 = a1 = b1 = 0;
