@@ -99,9 +99,9 @@ namespace MIVELIA.TKD {
             if (!TkdLics.Require(Ed)) return;
             RoadProject p = TkdService.Current(Db);
             if (p == null) { W("Chưa có tuyến – chạy TKDTUYEN trước."); return; }
-            // The project is rebuilt with clampTransition before the pick, so the vertex values
+            // The project is rebuilt with rereadSource before the pick, so the vertex values
             // shown as defaults come from the rebuilt project.
-            TkdService.Rebuild(Db, p, clampTransition: true);
+            TkdService.Rebuild(Db, p, rereadSource: true);
             PromptPointResult pp = Ed.GetPoint("\nChọn gần đỉnh cần sửa: ");
             if (pp.Status != PromptStatus.OK) return;
             // GetPoint returns UCS coordinates. The transform turns them into world coordinates,
@@ -145,7 +145,7 @@ namespace MIVELIA.TKD {
             // Detail stakes are switched on only for a positive spacing, so 0 turns straight-line
             // detail stakes off.
             st.StraightSpacing = sp.Value; st.Detail = sp.Value > 0; st.MinGap = mg.Value;
-            TkdService.Rebuild(Db, p, clampTransition: true);
+            TkdService.Rebuild(Db, p, rereadSource: true);
             List<Stake> stakes = TkdService.DrawStakes(Db, p, out HorizontalResult r);
             W(p.Name + ": " + stakes.Count + " cọc (" + TkdService.Summary(stakes) + "). Danh sách: TKDYEUTO.");
             foreach (DesignIssue i in r.Issues.Where(x => x.Severity == IssueSeverity.Error)) W("  LỖI: " + i.Message);
@@ -579,7 +579,7 @@ namespace MIVELIA.TKD {
                 ct.HalfWidth = hw.Value; ct.Crossfall = cf.Value / 100; ct.ShoulderWidth = sw.Value;
                 ct.ShoulderSlope = ss.Value / 100; ct.FillSlope = fs.Value; ct.CutSlope = cs2.Value;
                 ct.DitchDepth = dd.Value; ct.DitchBottom = db.Value; ct.PavementDepth = pv.Value;
-                TkdService.Rebuild(Db, p, clampTransition: false);
+                TkdService.Rebuild(Db, p, rereadSource: false);
                 W(string.Format(IC, "Mẫu mặt cắt: B = 2×{0:0.##} m, i = {1:0.##}%, lề {2:0.##} m {3:0.##}%, taluy đắp 1:{4:0.##}, đào 1:{5:0.##}, rãnh {6:0.##}×{7:0.##} m, khuôn {8:0.##} m.",
                     ct.HalfWidth, ct.Crossfall * 100, ct.ShoulderWidth, ct.ShoulderSlope * 100,
                     ct.FillSlope, ct.CutSlope, ct.DitchDepth, ct.DitchBottom, ct.PavementDepth) + (cs.Drawn ? " Đã vẽ lại trắc ngang." : ""));
@@ -600,7 +600,7 @@ namespace MIVELIA.TKD {
                 W(string.Format(IC, "TIN {0} điểm, {1} tam giác: mặt cắt tự nhiên tại {2} cọc.", npt, tin.TriangleCount, ns));
                 // Laymau stops after sampling and redraws only cross sections that were already
                 // drawn.
-                if (act == "Laymau") { if (cs.Drawn) { TkdService.Rebuild(Db, p, clampTransition: false); W("Đã vẽ lại trắc ngang."); } return; }
+                if (act == "Laymau") { if (cs.Drawn) { TkdService.Rebuild(Db, p, rereadSource: false); W("Đã vẽ lại trắc ngang."); } return; }
             }
             double? sc = AskDouble("Tỉ lệ trắc ngang 1/", cs.Scale, false);
             if (sc == null) return;

@@ -79,13 +79,13 @@ namespace MIVELIA.TKD.Cad
             }
         }
 
-        public static HorizontalResult Rebuild(Database db, RoadProject p, bool clampTransition = true)
+        public static HorizontalResult Rebuild(Database db, RoadProject p, bool rereadSource = true)
         {
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 // The source is reread only if it still exists. If it was erased, the stored
                 // vertices are used as they are.
-                if (clampTransition && TryGetSource(db, p, out var srcId)) p.SetVertices(SourceVertices(tr, srcId), 0.01);
+                if (rereadSource && TryGetSource(db, p, out var srcId)) p.SetVertices(SourceVertices(tr, srcId), 0.01);
                 var r = RebuildCore(tr, db, p);
                 tr.Commit();
                 return r;
