@@ -265,13 +265,13 @@ namespace MIVELIA.TKD {
             }
             if (tin.TriangleCount == 0) { W("Không dựng được lưới tam giác (điểm thẳng hàng?)."); return; }
 
-            int n = TkdService.TerrainFromTin(Db, p, tin, eps.Value, out int fixes);
-            // fixes is the number of natural profile points found along the alignment, and
-            // p.Ground.Count is the number kept. Zero fixes means the alignment never crosses the
+            int n = TkdService.TerrainFromTin(Db, p, tin, eps.Value, out int groundCount);
+            // groundCount is the number of natural profile points found along the alignment, and
+            // p.Ground.Count is the number kept. Zero groundCount means the alignment never crosses the
             // TIN.
             W(string.Format(IC, "TIN: {0} điểm, {1} tam giác. Trắc dọc tự nhiên {2} điểm (lưu {3}). Cọc địa hình: {4} (ε = {5:0.###} m).",
-                npt, tin.TriangleCount, fixes, p.Ground.Count, n, eps.Value));
-            if (fixes == 0) W("Tuyến nằm ngoài vùng TIN.");
+                npt, tin.TriangleCount, groundCount, p.Ground.Count, n, eps.Value));
+            if (groundCount == 0) W("Tuyến nằm ngoài vùng TIN.");
             if (!p.StakesDrawn) W("Vẽ cọc: TKDCOC.");
           } catch (System.Exception ex) { W("TKDDIAHINH lỗi: " + ex.Message); }
         }
