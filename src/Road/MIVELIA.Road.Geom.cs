@@ -156,8 +156,8 @@ namespace MIVELIA.Road
             double sw = Sweep;
             // Put the angle on the same side as the sweep so t grows from 0 at A. Points off the
             // arc fall back to the nearer endpoint.
-            if (sw > 0 && a < 0) a += 2 * Math.PI;
-            if (sw < 0 && a > 0) a -= 2 * Math.PI;
+            if (sw > 0 && a < 0) a += Geo.TwoPi;
+            if (sw < 0 && a > 0) a -= Geo.TwoPi;
             double t = a / sw;
             if (t >= 0 && t <= 1) return t;
             return p.DistTo(A) <= p.DistTo(B) ? 0 : 1;
@@ -206,8 +206,8 @@ namespace MIVELIA.Road
             V2 c = Center;
             double a = Geo.NormPi((p - c).Angle - (A - c).Angle);
             double sw = Sweep;
-            if (sw > 0 && a < -tol) a += 2 * Math.PI;
-            if (sw < 0 && a > tol) a -= 2 * Math.PI;
+            if (sw > 0 && a < -tol) a += Geo.TwoPi;
+            if (sw < 0 && a > tol) a -= Geo.TwoPi;
             double t = a / sw;
             // tol is turned into a t-margin so points just past an end are still accepted; the
             // result is then clamped to [0,1].

@@ -42,8 +42,8 @@ namespace MIVELIA.Road
         /// <summary>Chuan hoa goc ve khoang (-pi, pi]</summary>
         public static double NormPi(double a)
         {
-            while (a > Math.PI) a -= 2 * Math.PI;
-            while (a <= -Math.PI) a += 2 * Math.PI;
+            while (a > Math.PI) a -= TwoPi;
+            while (a <= -Math.PI) a += TwoPi;
             return a;
         }
 
