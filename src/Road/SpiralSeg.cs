@@ -13,7 +13,7 @@ namespace MIVELIA.Road
             double u2 = l * l / (2 * a2);
             // The series terms grow like u2ⁿ/n! before shrinking, so large u2 goes to quadrature.
             if (u2 > 8) { Integrate(l, a2, out x, out y); return; }
-            double term = 1, dsin = 0, dcos = 0, cs = 0, ss = 0;
+            double term = 1, dcos = 0, cs = 0, ss = 0;
             for (int n = 0; n < 200; n++)
             {
                 double w = 1.0 / (2 * n + 1);
