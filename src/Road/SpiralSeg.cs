@@ -13,18 +13,18 @@ namespace MIVELIA.Road
             double u2 = l * l / (2 * a2);
             // The series terms grow like u2ⁿ/n! before shrinking, so large u2 goes to quadrature.
             if (u2 > 8) { Integrate(l, a2, out x, out y); return; }
-            double term = 1, dcos = 0, cs = 0, ss = 0;
+            double cosTerm = 1, sinTerm = 0, cs = 0, ss = 0;
             for (int n = 0; n < 200; n++)
             {
                 double w = 1.0 / (2 * n + 1);
                 // Term n is divided by 2n+1, the integral of t^(2n) over [0, 1].
-                cs += term * w; ss += dcos * w;
+                cs += cosTerm * w; ss += sinTerm * w;
                 double k = u2 / (n + 1);
-                double d2 = -dcos * k, c2 = term * k;
-                term = d2; dcos = c2;
+                double nextCos = -sinTerm * k, nextSin = cosTerm * k;
+                cosTerm = nextCos; sinTerm = nextSin;
                 // Stopping is allowed only after n passes u2, because earlier terms may still be
                 // growing.
-                if (n > u2 && Math.Abs(term) + Math.Abs(dcos) < 1e-17) break;
+                if (n > u2 && Math.Abs(cosTerm) + Math.Abs(sinTerm) < 1e-17) break;
             }
             x = l * cs; y = l * ss;
         }
