@@ -221,7 +221,7 @@ namespace MIVELIA.Tin {
             var cf = new CutFillMap();
             // A scale of 1e4 snaps local coordinates to a 0.0001 grid. Edges shared by
             // neighbouring pieces then match exactly for the union and the line merge.
-            var order = new GeometryFactory(new PrecisionModel(1e4));
+            var factory = new GeometryFactory(new PrecisionModel(1e4));
             var gpr = new GeometryPrecisionReducer(new PrecisionModel(1e4));
             var cutGeoms = new List<Geometry>(); var fillGeoms = new List<Geometry>(); var contour = new List<Geometry>();
             var autoSeen = new HashSet<string>();
@@ -230,10 +230,10 @@ namespace MIVELIA.Tin {
                 var halves = SplitBySign(pc.Poly, f);
                 // A vertex with f = 0 goes into both halves, so cut and fill regions touch along
                 // the zero line.
-                AddPoly(fillGeoms, halves.pos, order, gpr); AddPoly(cutGeoms, halves.neg, order, gpr);
+                AddPoly(fillGeoms, halves.pos, factory, gpr); AddPoly(cutGeoms, halves.neg, factory, gpr);
                 var zero = ZeroSegment(pc.Poly, f);
                 if (zero.HasValue) {
-                    var line = gpr.Reduce(order.CreateLineString(new[] { new Coordinate(zero.Value.a.X, zero.Value.a.Y), new Coordinate(zero.Value.b.X, zero.Value.b.Y) }));
+                    var line = gpr.Reduce(factory.CreateLineString(new[] { new Coordinate(zero.Value.a.X, zero.Value.a.Y), new Coordinate(zero.Value.b.X, zero.Value.b.Y) }));
                     if (!line.IsEmpty && line.Length >= 1e-6) {
                         // Mỗi đoạn ranh chỉ ghi một lần, khoá không phụ thuộc chiều đoạn.
                         var coords = line.Coordinates;
