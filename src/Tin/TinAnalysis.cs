@@ -224,7 +224,7 @@ namespace MIVELIA.Tin {
             var factory = new GeometryFactory(new PrecisionModel(1e4));
             var gpr = new GeometryPrecisionReducer(new PrecisionModel(1e4));
             var cutGeoms = new List<Geometry>(); var fillGeoms = new List<Geometry>(); var contour = new List<Geometry>();
-            var autoSeen = new HashSet<string>();
+            var zeroSeen = new HashSet<string>();
             foreach (Piece pc in pieces) {
                 var f = pc.Poly.Select(p => pc.F(p)).ToList();
                 var halves = SplitBySign(pc.Poly, f);
@@ -242,7 +242,7 @@ namespace MIVELIA.Tin {
                         // Ordering the two endpoint strings makes the key the same for either
                         // direction. "R" keeps the snapped values exact.
                         var key = string.CompareOrdinal(p0, p1) < 0 ? p0 + "|" + p1 : p1 + "|" + p0;
-                        if (autoSeen.Add(key)) contour.Add(line);
+                        if (zeroSeen.Add(key)) contour.Add(line);
                     }
                 }
             }
