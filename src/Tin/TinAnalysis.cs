@@ -198,10 +198,10 @@ namespace MIVELIA.Tin {
             // Clamped at zero because the two area sums come from different clipping and can
             // differ by rounding.
             uncoveredArea = Math.Max(0, fullArea - coveredArea);
-            double reach = boundary.Max(p => p.X) - boundary.Min(p => p.X), pitch = boundary.Max(p => p.Y) - boundary.Min(p => p.Y);
+            double spanX = boundary.Max(p => p.X) - boundary.Min(p => p.X), spanY = boundary.Max(p => p.Y) - boundary.Min(p => p.Y);
             // The bracket is widened by slope × boundary extent plus one unit beyond the ground
             // height range.
-            double lo = existing.MinZ - Math.Abs(gx) * reach - Math.Abs(gy) * pitch - 1.0, hi = existing.MaxZ + Math.Abs(gx) * reach + Math.Abs(gy) * pitch + 1.0;
+            double lo = existing.MinZ - Math.Abs(gx) * spanX - Math.Abs(gy) * spanY - 1.0, hi = existing.MaxZ + Math.Abs(gx) * spanX + Math.Abs(gy) * spanY + 1.0;
             // A k of zero or less would make the test ignore fill, so k is kept at least 1e-6.
             k = Math.Max(1e-6, k);
             // Raising the level reduces cut and increases fill. Cut above k × fill therefore means
