@@ -123,8 +123,8 @@ namespace MIVELIA.Tin
                     // Cells inside the design footprint are already counted by Compute.
                     if (design.Locate(x, y, ref hd) >= 0) continue;
                     double? zE = existing.GetZ(x, y, ref he); if (zE == null) continue;
-                    int eIdx; double t, cross;
-                    eIdx = design.NearestEdge(x, y, true, out t, out cross);
+                    int eIdx; double t, dist;
+                    eIdx = design.NearestEdge(x, y, true, out t, out dist);
                     if (eIdx < 0) continue;
                     var (a, b) = design.Edge(eIdx);
                     // Clamped so the slope toe lies on the edge segment itself.
@@ -136,15 +136,15 @@ namespace MIVELIA.Tin
                     double? zB = existing.GetZ(bx, by); if (zB == null) continue;
                     if (zB.Value > bz && mDao > 0)
                     {
-                        // cross serves as the horizontal distance from the toe. For example, bz =
-                        // 100, cross = 3 and mDao = 1.5 give allowed = 102; zE = 103.5 adds 1.5 x
+                        // dist serves as the horizontal distance from the toe. For example, bz =
+                        // 100, dist = 3 and mDao = 1.5 give allowed = 102; zE = 103.5 adds 1.5 x
                         // cellArea of cut.
-                        double allowed = bz + cross / mDao;
+                        double allowed = bz + dist / mDao;
                         if (zE.Value > allowed) { r.TaluyCut += (zE.Value - allowed) * cellArea; r.TaluyArea += cellArea; }
                     }
                     else if (zB.Value < bz && mDap > 0)
                     {
-                        double allowed = bz - cross / mDap;
+                        double allowed = bz - dist / mDap;
                         if (zE.Value < allowed) { r.TaluyFill += (allowed - zE.Value) * cellArea; r.TaluyArea += cellArea; }
                     }
                 }
