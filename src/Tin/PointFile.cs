@@ -159,22 +159,22 @@ namespace MIVELIA.Tin
                 };
                 // Tìm 3 số liên tiếp đầu tiên (x, y, z); ô ngay trước đó là tên
                 // điểm, không có thì tự sinh tên theo thứ tự.
-                int hasN = -1;
+                int numStart = -1;
                 for (int i = 0; i + 2 < f.Length; i++)
                     if (Num(f[i]) != null && Num(f[i + 1]) != null && Num(f[i + 2]) != null)
                     {
                         // Dòng bắt đầu bằng 4 số: số đầu tiên là tên điểm.
-                        if (i == 0 && f.Length >= 4 && Num(f[3]) != null) hasN = 1;
-                        else hasN = i; break; }
+                        if (i == 0 && f.Length >= 4 && Num(f[3]) != null) numStart = 1;
+                        else numStart = i; break; }
                 // A line without three consecutive numbers is counted here, not rejected with an
                 // error.
-                if (hasN < 0) { skipped++; continue; }
-                double v0 = Num(f[hasN]).Value, v1 = Num(f[hasN + 1]).Value, v2 = Num(f[hasN + 2]).Value;
+                if (numStart < 0) { skipped++; continue; }
+                double v0 = Num(f[numStart]).Value, v1 = Num(f[numStart + 1]).Value, v2 = Num(f[numStart + 2]).Value;
                 rows.Add(new Row
                 {
-                    Name = hasN > 0 ? f[hasN - 1] : (rows.Count + 1).ToString(CultureInfo.InvariantCulture),
+                    Name = numStart > 0 ? f[numStart - 1] : (rows.Count + 1).ToString(CultureInfo.InvariantCulture),
                     X = northFirst ? v1 : v0, Y = northFirst ? v0 : v1, Z = v2,
-                    Code = f.Length > hasN + 3 ? string.Join(" ", f.Skip(hasN + 3)) : ""
+                    Code = f.Length > numStart + 3 ? string.Join(" ", f.Skip(numStart + 3)) : ""
                 });
             }
             return rows;
