@@ -87,7 +87,7 @@ namespace MIVELIA.Tin
         }
 
         // 8 vị trí thử quanh điểm: kề, xa dần — trả góc dưới-trái của nhãn
-        public (double x, double y, bool dir) Place(double px, double py,
+        public (double x, double y, bool leader) Place(double px, double py,
                                                     double w, double h)
         {
             // The returned flag is true only when a ring position was taken.

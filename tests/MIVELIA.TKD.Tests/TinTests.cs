@@ -264,7 +264,7 @@ namespace MIVELIA.TKD.Tests
             var lp = new LabelPlacer(h);
             var placed = Enumerable.Range(0, 40).Select(_ => lp.Place(100, 50, w, h)).ToList();
             Assert.Equal((100 + a, 50 + a, false), placed[0]);
-            Assert.Contains(placed, p => p.dir);
+            Assert.Contains(placed, p => p.leader);
             int free = placed.FindIndex(1, p => p == placed[0]);
             Assert.True(free > 4);
             var boxes = placed.Take(free).ToList();
