@@ -79,7 +79,7 @@ namespace MIVELIA.ExcelTable
             // rounded to 1/256 and capped at 255. Example at 96 DPI: 48 pt is 64 px, and 64 / 7 =
             // 9.1429 is stored as 2341/256 = 9.1445.
             double px = Math.Max(1, Math.Round(pt * PxPerPt));
-            return Math.Min(255, Math.Round(px / MaxDigitPx * 256) / 256);
+            return Math.Min(ExcelTableSizing.MaxColumnWidth, Math.Round(px / MaxDigitPx * 256) / 256);
         }
 
         /// <summary>Điểm thực đọc/đo lại từ Excel — phép ngược ColumnChars.</summary>
@@ -96,7 +96,7 @@ namespace MIVELIA.ExcelTable
         {
             // Snaps to whole pixels, keeps at least one pixel and caps at 409 pt. At 96 DPI, 20 pt
             // is 26.67 px, rounded to 27 px and returned as 20.25 pt.
-            return Math.Min(409d, Math.Max(1d / PxPerPt, Math.Round(pt * PxPerPt) / PxPerPt));
+            return Math.Min(ExcelTableSizing.MaxRowHeight, Math.Max(1d / PxPerPt, Math.Round(pt * PxPerPt) / PxPerPt));
         }
 
         /// <summary>Mép trên của từng hàng (điểm) theo độ cao Excel thực hiển thị.</summary>
