@@ -176,12 +176,12 @@ namespace MIVELIA.ExcelTable {
                 // The bits are the same as in the mask built in Write. Borders are written in this
                 // order.
                 var positions = new[] {
-                    Tuple.Create("Bottom", 2),
-                    Tuple.Create("Left", 4),
-                    Tuple.Create("Right", 8),
-                    Tuple.Create("Top", 1),
-                    Tuple.Create("DiagonalLeft", 16),
-                    Tuple.Create("DiagonalRight", 32)
+                    Tuple.Create("Bottom", TableModel.EdgeBottom),
+                    Tuple.Create("Left", TableModel.EdgeLeft),
+                    Tuple.Create("Right", TableModel.EdgeRight),
+                    Tuple.Create("Top", TableModel.EdgeTop),
+                    Tuple.Create("DiagonalLeft", TableModel.EdgeDiagDown),
+                    Tuple.Create("DiagonalRight", TableModel.EdgeDiagUp)
                 };
                 foreach (var p in positions) {
                     if ((borderMask & p.Item2) == 0) continue;

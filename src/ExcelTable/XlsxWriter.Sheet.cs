@@ -147,10 +147,10 @@ namespace MIVELIA.ExcelTable
                         // only.
                         MergeRect mr = m.Merges.First(g => g.Contains(r, c));
                         int borderCov = m.BorderMask(mr);
-                        if (r > mr.R1) borderCov &= ~1;
-                        if (r < mr.R2) borderCov &= ~2;
-                        if (c > mr.C1) borderCov &= ~4;
-                        if (c < mr.C2) borderCov &= ~8;
+                        if (r > mr.R1) borderCov &= ~TableModel.EdgeTop;
+                        if (r < mr.R2) borderCov &= ~TableModel.EdgeBottom;
+                        if (c > mr.C1) borderCov &= ~TableModel.EdgeLeft;
+                        if (c < mr.C2) borderCov &= ~TableModel.EdgeRight;
                         // Covered cells carry borders only, with no font, fill or alignment.
                         xf[r, c] = styles.Xf(null, borderCov);
                         continue;
@@ -161,8 +161,8 @@ namespace MIVELIA.ExcelTable
                     int border = m.BorderMask(mrc);
                     // The master cell keeps bottom or right only when the merge is one row tall or
                     // one column wide; otherwise those edges belong to covered cells.
-                    if (mrc.R2 > r) border &= ~2;
-                    if (mrc.C2 > c) border &= ~8;
+                    if (mrc.R2 > r) border &= ~TableModel.EdgeBottom;
+                    if (mrc.C2 > c) border &= ~TableModel.EdgeRight;
                     // Diagonals are applied to master and unmerged cells only.
                     xf[r, c] = styles.Xf(m.GetCell(r, c)?.Style, border | m.DiagonalMask(r, c));
                 }

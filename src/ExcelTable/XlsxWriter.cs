@@ -264,14 +264,14 @@ namespace MIVELIA.ExcelTable
                 foreach (int mask in _borders)
                 {
                     w.WriteStartElement("border", NsMain);
-                    if ((mask & 32) != 0) w.WriteAttributeString("diagonalUp", "1");   // "/"
-                    if ((mask & 16) != 0) w.WriteAttributeString("diagonalDown", "1"); // "\"
+                    if ((mask & TableModel.EdgeDiagUp) != 0) w.WriteAttributeString("diagonalUp", "1");   // "/"
+                    if ((mask & TableModel.EdgeDiagDown) != 0) w.WriteAttributeString("diagonalDown", "1"); // "\"
                     // Edges are written in schema order left, right, top, bottom, diagonal. Each
                     // is always present and left empty when off.
-                    BorderEdge(w, "left", (mask & 4) != 0);
-                    BorderEdge(w, "right", (mask & 8) != 0);
-                    BorderEdge(w, "top", (mask & 1) != 0);
-                    BorderEdge(w, "bottom", (mask & 2) != 0);
+                    BorderEdge(w, "left", (mask & TableModel.EdgeLeft) != 0);
+                    BorderEdge(w, "right", (mask & TableModel.EdgeRight) != 0);
+                    BorderEdge(w, "top", (mask & TableModel.EdgeTop) != 0);
+                    BorderEdge(w, "bottom", (mask & TableModel.EdgeBottom) != 0);
                     // One diagonal element serves both directions; the diagonalUp and diagonalDown
                     // attributes above choose which lines show.
                     BorderEdge(w, "diagonal", (mask & 48) != 0);
