@@ -31,11 +31,11 @@ namespace MIVELIA.ExcelTable {
                 IEnumerable<double> rowHeights, double basePt) {
             // A non-positive base falls back to 11pt. Heights of 1e-9 or less are ignored below.
             if (basePt <= 0) basePt = 11.0;
-            var cols = (textHeights ?? Enumerable.Empty<double>()).Where(h => h > 1e-9)
+            var texts = (textHeights ?? Enumerable.Empty<double>()).Where(h => h > 1e-9)
                 .OrderBy(h => h).ToList();
             // For an even count, the median is the upper middle value: heights 2, 2.5, 3, 4 with
             // basePt 11 give 11 / 3.
-            if (cols.Count > 0) return basePt / cols[cols.Count / 2];
+            if (texts.Count > 0) return basePt / texts[texts.Count / 2];
             var rows = (rowHeights ?? Enumerable.Empty<double>()).Where(h => h > 1e-9).ToList();
             if (rows.Count <= 0) return 1.0;
             return 1.4 * basePt / rows.Min();
