@@ -348,11 +348,10 @@ namespace MIVELIA.ExcelTable
             XElement x0 = null, prevCell = null;
             foreach (var x in r.Elements(M + "c"))
             {
-                int cc, rr;
-                // Ref fills its first out with the row, so rr receives the column here.
-                if (!Ref((string)x.Attribute("r") ?? "", out cc, out rr)) continue;
-                if (rr == col) { x0 = x; break; }
-                if (rr > col) break;
+                int rr, cc;
+                if (!Ref((string)x.Attribute("r") ?? "", out rr, out cc)) continue;
+                if (cc == col) { x0 = x; break; }
+                if (cc > col) break;
                 prevCell = x;
             }
             if (x0 == null)
