@@ -472,7 +472,7 @@ namespace MIVELIA.CadHost
 
         static RibbonSplitButton Menu(string text, ImageSource img, ImageSource large, bool isLarge, string tip)
         {
-            var b = new RibbonSplitButton
+            return new RibbonSplitButton
             {
                 Text = text,
                 ShowText = true,
@@ -487,7 +487,6 @@ namespace MIVELIA.CadHost
                 ToolTip = tip,
                 Id = "MIVELIA_RIBBON_TAB_MIVELIA_" + text
             };
-            return b;
         }
 
         static RibbonButton MenuItem(string text, string command, ImageSource img, ImageSource large)
